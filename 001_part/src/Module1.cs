@@ -96,6 +96,7 @@ internal unsafe partial class Module1
 
     public static extern unsafe AString* AStringCreate(AString* p0, char* p1);
 
+    [DllImport("HostNative")]
     public static extern unsafe char* AStringChars(AString* p0);
 
     public static extern unsafe AString* AStringAssign(AString* p0, sbyte* p1);
