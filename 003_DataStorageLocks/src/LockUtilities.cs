@@ -40,21 +40,21 @@ namespace DataStorageLocks {
         /// only non-lock bits set.
         /// </summary>
         public static bool IsModelLockExclusive(uint lockOption) {
-            // Note that a lockOption of 0 - that is LockClear - 
+            // Note that a lockOption of 0 - that is LockNone - 
             // is considered an exclusive model lock,
             // even though it does not really lock anything.
-            return (lockOption != (uint) ModelLockOption.LockClear &&
-                (lockOption & (uint) ModelLockOption.LockNonExclusive) == 0);
+            return (lockOption != (uint) ModelLockOption.LockNone &&
+                (lockOption & (uint) ModelLockOption.LockNonExclusiveReadOrWrite) == 0);
         }
 
         public static bool IsModelLockNonExclusive(uint lockOption) {
-            return ((lockOption & (uint) ModelLockOption.LockNonExclusive) != 0);
+            return ((lockOption & (uint) ModelLockOption.LockNonExclusiveReadOrWrite) != 0);
         }
 
         public static uint ConvertModelLockOptionToExclusive(uint lockOption) {
             if (IsModelLockNonExclusive(lockOption)) {
                 // Remove the non-exclusive lock.
-                lockOption ^= (uint)ModelLockOption.LockNonExclusive;
+                lockOption ^= (uint)ModelLockOption.LockNonExclusiveReadOrWrite;
             }
 
             return lockOption;

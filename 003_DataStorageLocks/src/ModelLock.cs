@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Autodesk.Social.Core.InversionOfControl;
 
 using DataStorageUtility;
-using DataStorageUtility.LockManager;
 using DataStorageUtility.Exceptions;
 
 using DataStorageDataContract;
@@ -362,14 +361,14 @@ namespace DataStorageLocks
       foreach (AdminLockRecord row in admOutOfOrder)
       {
         // An incompatible admin lock does not always block. For an item lock, an admin row that is
-        // not Active is skipped when the same user already holds the sister model lock. Any other
+        // not Locked is skipped when the same user already holds the sister model lock. Any other
         // incompatible row refuses the request.
         if (!LockUtilities.IsAdminLockCompatibleWithModelLock(row.LockOption, lockOption, LockKind))
         {
           // If we have an admin lock held by one model lock kind,
           // it doesnt necessarily mean we canNOT grant the other model lock kind.
 
-          if ((LockDatabases.LockStatus.Active != row.Status) 
+          if ((LockDatabases.LockStatus.Locked != row.Status) 
               && (ModelLockKind.ItemLock == LockKind))
           {
             // The sister lookup opens its own databases, so it runs at most once per call and its
