@@ -882,11 +882,12 @@ namespace DataStorageLocks
                     throw new DataStorageModelLockDBMissingException(modelPath, ModelLockKind.PERMANENT, String.Empty);
                 }
                 ModelPermLockDbExists = false;
-                return;
             }
 
-            ModelDataLockDb.openDB(modelPath, ModelLockKind.DATA_CHANGE, true);
-            ModelPermLockDb.openDB(modelPath, ModelLockKind.PERMANENT, true);
+            if (ModelDataLockDbExists)
+                ModelDataLockDb.openDB(modelPath, ModelLockKind.DATA_CHANGE, true);
+            if (ModelPermLockDbExists)
+                ModelPermLockDb.openDB(modelPath, ModelLockKind.PERMANENT, true);
         }
 
         /// <summary>

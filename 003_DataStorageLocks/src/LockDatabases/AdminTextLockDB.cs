@@ -15,8 +15,7 @@ namespace DataStorageLocks.LockDatabases
     /// <summary>
     /// Admin lock records live in one text file, one line per record as
     /// path|option|timestamp|status. The path field carries the level: "*" for a server lock, a
-    /// trailing AltDirectorySeparatorChar ('/' on Windows) for a folder lock, and a trailing
-    /// DirectorySeparatorChar ('\' on Windows) for a model lock.
+    /// trailing '/' for a folder lock, and a trailing '\' for a model lock.
     /// </summary>
     public class AdminTextLockDB : IAdminLockDB, IDisposable
     {
@@ -491,7 +490,7 @@ namespace DataStorageLocks.LockDatabases
         }
 
         private static readonly char gCharFolderLevelLock = Path.AltDirectorySeparatorChar;
-        private static readonly char gCharModelLevelLock = Path.DirectorySeparatorChar;
+        private static readonly char gCharModelLevelLock = '\\';
         private const string gstrServerLevelLock = "*";
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace DataStorageLocks.LockDatabases
                 }
                 else
                 {
-                    throw new DataStorageModelLockDBException(modelPath, LockKind, "Unclassified exception in " + MethodInfo.GetCurrentMethod().Name, ex);
+                    throw new DataStorageModelLockDBException(modelPath, lockKind, "Unclassified exception in " + MethodInfo.GetCurrentMethod().Name, ex);
                 }
             }
 
