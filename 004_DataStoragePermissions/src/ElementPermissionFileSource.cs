@@ -100,6 +100,10 @@ namespace DataStorage.Permissions
                 }
             }
         }
+        public void writeUpdatedRecords(ICollection<PermissionRecord> modifiedRecordsList, ICollection<PermissionRecord> newRecordsList, ICollection<PermissionRecord> deletedRecordsList)
+        {
+            throw new NotImplementedException();
+        }
         public void writeRecords(ICollection<PermissionRecord> toWritePermRecords)
         {
             writeRecords(toWritePermRecords, false/*bOverwrite*/);

@@ -3,8 +3,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.Collections.Generic;
 
-using Crypto;
-using Autodesk.Social.Storage;
 namespace DataStorage.Permissions
 {
     /// <summary>
@@ -279,7 +277,7 @@ namespace DataStorage.Permissions
             try
             {
                 // CreateNew asks the file store to create a new file for the export.
-                permSource.openPermissionSource(strFileName, Autodesk.Social.Storage.SourceOption.CreateNew, false);
+                permSource.openPermissionSource(strFileName, SourceOption.CreateNew, false);
                 permSource.writeAllRecords(allRecords);
             }
             catch (Exception)

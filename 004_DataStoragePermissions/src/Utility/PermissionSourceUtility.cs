@@ -430,17 +430,17 @@ namespace DataStorage.Permissions.Utility
                 // A permType without a case returns null.
                 switch (permType)
                 {
-                    case PermissionType.UserPermission:
+                    case PermissionType.User:
                         permissionSource = CastleClassFactory.Instance.Resolve<IUserPermissionSource>();
                         break;
 
-                    case PermissionType.ElementPermission:
+                    case PermissionType.Element:
                         permissionSource = CastleClassFactory.Instance.Resolve<IElementPermissionSource>();
                         break;
-                    case PermissionType.WorksetPermission:
+                    case PermissionType.Workset:
                         permissionSource = CastleClassFactory.Instance.Resolve<IWorksetPermissionSource>();
                         break;
-                    case PermissionType.RequestPermission:
+                    case PermissionType.Request:
                         permissionSource = CastleClassFactory.Instance.Resolve<IRequestPermissionSource>();
                         break;
                 }
@@ -520,7 +520,7 @@ namespace DataStorage.Permissions.Utility
 
         private static void cleanupElementPermissions(string permSourcePath)
         {
-            IElementPermissionSource elementPermissionSource = createPermissionSource(PermissionType.ElementPermission) as IElementPermissionSource;
+            IElementPermissionSource elementPermissionSource = createPermissionSource(PermissionType.Element) as IElementPermissionSource;
 
             try
             {
@@ -551,7 +551,7 @@ namespace DataStorage.Permissions.Utility
         {
             // Opening with CreateNew and then closing is the whole cleanup; no records are read or
             // written.
-            IWorksetPermissionSource worksetPermissionSource = createPermissionSource(PermissionType.WorksetPermission) as IWorksetPermissionSource;
+            IWorksetPermissionSource worksetPermissionSource = createPermissionSource(PermissionType.Workset) as IWorksetPermissionSource;
 
             try
             {
@@ -570,7 +570,7 @@ namespace DataStorage.Permissions.Utility
         /// <param name="permSourcePath"> Permission file path </param>
         private static void cleanupUserNames(string permSourcePath)
         {
-            IPermissionSource userPermissionSource = createPermissionSource(PermissionType.UserPermission) as IPermissionSource;
+            IPermissionSource userPermissionSource = createPermissionSource(PermissionType.User) as IPermissionSource;
 
             try
             {
@@ -588,7 +588,7 @@ namespace DataStorage.Permissions.Utility
         /// <param name="permSourcePath"> Request file path </param>
         private static void cleanupRequests(string permSourcePath)
         {
-            IPermissionSource requestPermissionSource = createPermissionSource(PermissionType.RequestPermission) as IPermissionSource;
+            IPermissionSource requestPermissionSource = createPermissionSource(PermissionType.Request) as IPermissionSource;
 
             try
             {
