@@ -56,10 +56,8 @@ namespace DataStorage.Permissions
 
 			try
 			{
-                // Truncation comes before the atomic write begins, so a failure after this can
-                // leave the file shorter or empty.
-                mFileStream.SetLength(0);
 				mFileStream.beginAtomWrite();
+                mFileStream.SetLength(0);
 				mFileStream.Write(rawData, 0, rawData.Length);
 				// Flush comes before the atomic write ends, so all bytes are written first.
 				mFileStream.Flush();

@@ -345,7 +345,7 @@ namespace DataStorage.Permissions
             AtomFileStream fs = null;
             try
             {
-                fs = new AtomFileStream(strFileNameWithPath, FileMode.Create, FileAccess.Write, FileShare.None);
+                fs = new AtomFileStream(strFileNameWithPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
             }
             catch (System.Exception e)
             {

@@ -78,13 +78,11 @@ namespace DataStorage.Permissions
             {
                 return;
             }
-            // The connection is released only when it is open; otherwise mDbConnection stays set
-            // and IsOpened still returns true.
             if (mDbConnection.State == ConnectionState.Open)
             {
                 mDbConnection.Close();
-                mDbConnection = null;
             }
+            mDbConnection = null;
         }
 
         public bool IsOpened
