@@ -45,10 +45,10 @@ namespace DataStorage.Permissions.Service
         {
             mSessionToken = sessionToken;
             PermissionUtils = new DataStoragePermissionsUtils(sessionToken.ModelPath, PermissionSourceUtility.PermSourceMedia);
-            // Sized by the numeric value of PermissionType.Last. getPermissionSource maps each
+            // Sized by the numeric value of PermissionType.LastPermissionType. getPermissionSource maps each
             // type to index (int)permType - 1, so the first type lands at slot 0 and Last at the
             // final slot.
-            mPermissionSources = new IPermissionSource[(int)PermissionType.Last];
+            mPermissionSources = new IPermissionSource[(int)PermissionType.LastPermissionType];
             mLock = null;
         }
 
@@ -107,13 +107,13 @@ namespace DataStorage.Permissions.Service
         /// Returns null for a type outside DotNetActiveList..Last. Otherwise it creates the source
         /// on first request and reuses the same instance for that type afterwards.
         /// </summary>
-        public IPermissionSource getPermissionSource(DataStorage.Permissions.Utility.PermissionType permType)
+        public IPermissionSource getPermissionSource(DataStorage.Permissions.PermissionType permType)
         {
             int permIndex;
 
             // Return null if permType is out of bounds
-            if (permType < DataStorage.Permissions.Utility.PermissionType.DotNetActiveList ||
-                permType > DataStorage.Permissions.Utility.PermissionType.Last)
+            if (permType < DataStorage.Permissions.PermissionType.FirstPermissionType ||
+                permType > DataStorage.Permissions.PermissionType.LastPermissionType)
             {
                 return null;
             }
@@ -146,22 +146,22 @@ namespace DataStorage.Permissions.Service
                 if ((bReadOnly && LockUtilities.IsModelLockForReadOrWrite((uint)lockOption)) ||
                     (!bReadOnly && LockUtilities.IsModelLockForWrite((uint)lockOption)))
                 {
-                    return LockStatus.LockAlreadyHeld;
+                    return LockStatus.WasLocked;
                 }
 
                 // Stays Failure only if the lock call neither succeeds nor throws one of the
                 // handled exceptions. In the shown paths it is always overwritten or the exception
                 // is rethrown.
-                LockStatus rootLockStatus = LockStatus.Failure;
-                ModelLockOption lockPermOption = ModelLockOption.NoLock;
+                LockStatus rootLockStatus = LockStatus.Unknown;
+                ModelLockOption lockPermOption = ModelLockOption.LockNone;
 
                 if (bReadOnly)
                 {
-                    lockPermOption = ModelLockOption.LockReadOnly;
+                    lockPermOption = ModelLockOption.LockRead;
                 }
                 else
                 {
-                    lockPermOption = ModelLockOption.LockExclusive;
+                    lockPermOption = ModelLockOption.LockWrite;
                 }
 
                 // Set ModelLockOption.LockNonExclusiveReadOrWrite
@@ -183,7 +183,7 @@ namespace DataStorage.Permissions.Service
                 try
                 {
                     PermissionsLock.Lock(mSessionToken, sPermissionsLockKind, (uint)lockPermOption);
-                    rootLockStatus = LockStatus.Success;
+                    rootLockStatus = LockStatus.Locked;
                 }
                 catch (DataStorageException ex)
                 {
@@ -195,7 +195,7 @@ namespace DataStorage.Permissions.Service
                     }
                     else if (ex is DataStorageModelAlreadyLockedException)
                     {
-                        rootLockStatus = LockStatus.LockAlreadyHeld;
+                        rootLockStatus = LockStatus.WasLocked;
                     }
                     else
                     {
@@ -214,13 +214,13 @@ namespace DataStorage.Permissions.Service
         {
             using (BlockTimer timer = new BlockTimer(MethodBase.GetCurrentMethod()))
             {
-                LockStatus rootLockStatus = LockStatus.Failure;
+                LockStatus rootLockStatus = LockStatus.Unknown;
                 // Set before the call so the out value is defined even when the unlock throws.
                 wasLockedFor = 0;
 
                 try
                 {
-                    PermissionsLock.Unlock(mSessionToken, sPermissionsLockKind, ref wasLockedFor);
+                    PermissionsLock.Unlock(mSessionToken, sPermissionsLockKind, out wasLockedFor);
                     rootLockStatus = LockStatus.Unlocked;
                 }
                 catch (DataStorageException ex)
@@ -272,31 +272,31 @@ namespace DataStorage.Permissions.Service
             ModelLockOption curPermissionsLockOption = (ModelLockOption)getLockOption();
 
             // With nothing locked, we cannot check emptyness.
-            if (curPermissionsLockOption == DataStorageLocks.ModelLockOption.NoLock)
+            if (curPermissionsLockOption == DataStorageLocks.ModelLockOption.LockNone)
             {
                 return;
             }
 
             // One pass per permission type, from DotNetActiveList through Last inclusive.
             // totalTest therefore ends up equal to the number of types.
-            for (DataStorage.Permissions.Utility.PermissionType permType = DataStorage.Permissions.Utility.PermissionType.DotNetActiveList; permType <= DataStorage.Permissions.Utility.PermissionType.Last; ++permType)
+            for (DataStorage.Permissions.PermissionType permType = DataStorage.Permissions.PermissionType.FirstPermissionType; permType <= DataStorage.Permissions.PermissionType.LastPermissionType; ++permType)
             {
                 totalTest++;
 
-                SourceOption fileOpenOption = SourceOption.OpenReadOnly;
+                SourceOption fileOpenOption = SourceOption.Open;
                 bool allowGenerateDB = true;
 
                 if (LockUtilities.IsModelLockForWrite((uint)curPermissionsLockOption))
                 {
                     lockExclusiveTally++;
-                    fileOpenOption = SourceOption.OpenReadWrite;
+                    fileOpenOption = SourceOption.Open;
                     allowGenerateDB = false;
                 }
 
                 if (LockUtilities.IsModelLockForReadOrWrite((uint)curPermissionsLockOption))
                 {
                     lockReadOnlyTally++;
-                    fileOpenOption = SourceOption.OpenReadOnly;
+                    fileOpenOption = SourceOption.Open;
                     allowGenerateDB = true;
                 }
 
@@ -369,7 +369,7 @@ namespace DataStorage.Permissions.Service
                 // Get rid of managed resources
                 // Go thru the mPermissionSources and call destroyPermissionSource
                 // Set the source to null to indicate we have destroyed it
-                for (DataStorage.Permissions.Utility.PermissionType permType = DataStorage.Permissions.Utility.PermissionType.DotNetActiveList; permType <= DataStorage.Permissions.Utility.PermissionType.Last; ++permType)
+                for (DataStorage.Permissions.PermissionType permType = DataStorage.Permissions.PermissionType.FirstPermissionType; permType <= DataStorage.Permissions.PermissionType.LastPermissionType; ++permType)
                 {
                     int permIndex = (int)permType - 1;
                     if (mPermissionSources[permIndex] != null)

@@ -38,7 +38,7 @@ namespace DataStorage.Permissions.Service
             // session token replaces it, and the previous instance is not disposed here.
             if ((m_permLocks == null) ||
                 (!m_permLocks.hasSameSessionToken(sessionToken)))
-                m_permLocks = new DataStorage.Permissions.PermissionLocks(sessionToken);
+                m_permLocks = new DataStorage.Permissions.Service.PermissionLocks(sessionToken);
             return m_permLocks;
         }
 
@@ -86,13 +86,13 @@ namespace DataStorage.Permissions.Service
             bool bReadOnly, bool bAllowBecomeNonExclusive)
         {
             PermissionLocks permLocks = getPermissionLocks(sessionToken);
-            DataStorageDataContract.LockStatus lockStatus = DataStorageDataContract.LockStatus.Released;
+            DataStorageDataContract.LockStatus lockStatus = DataStorageDataContract.LockStatus.Unknown;
             lockStatus = permLocks.lockPermissions(bReadOnly, bAllowBecomeNonExclusive);
             // Both exclusive and read-only acquisition count as success. Busy gets its own
             // exception so that it maps to a busy fault; every other status maps to a generic lock
             // failure.
-            if ((lockStatus == DataStorageDataContract.LockStatus.Acquired) ||
-                (lockStatus == DataStorageDataContract.LockStatus.ReadOnlyAcquired))
+            if ((lockStatus == DataStorageDataContract.LockStatus.Locked) ||
+                (lockStatus == DataStorageDataContract.LockStatus.Locked))
                 return permLocks;
             if (lockStatus == DataStorageDataContract.LockStatus.Busy)
                 throw new DataStorageLocks.Exceptions.DataStorageModelLockBusyException(sessionToken.ModelPath,
@@ -130,12 +130,12 @@ namespace DataStorage.Permissions.Service
         public LockStatus lockPermissions(ServiceModelSessionToken sessionToken, bool bReadOnly, out uint lockTally)
         {
             lockTally = 0;
-            LockStatus lockStatus = LockStatus.Released;
+            LockStatus lockStatus = LockStatus.Unknown;
             PermissionLocks permLocks = getPermissionLocks(sessionToken);
             // true allows the lock to become non-exclusive, unlike the checkout path, which passes
             // false.
             lockStatus = permLocks.lockPermissions(bReadOnly, true);
-            if ((lockStatus == LockStatus.Acquired) || (lockStatus == LockStatus.ReadOnlyAcquired))
+            if ((lockStatus == LockStatus.Locked) || (lockStatus == LockStatus.Locked))
             {
                 try
                 {
@@ -178,7 +178,7 @@ namespace DataStorage.Permissions.Service
         [SoapFaultExceptionHandling(Exception = typeof(DataStorageLocks.Exceptions.DataStorageAdminLockDBCorruptedException), Fault = typeof(DataStorage.Locks.AdminLockDBCorruptedFault))]
         public LockStatus unlockPermissions(ServiceModelSessionToken sessionToken)
         {
-            LockStatus lockStatus = LockStatus.Released;
+            LockStatus lockStatus = LockStatus.Unknown;
             uint lockTally = 0;
             // The tally from the unlock is discarded. Only the status is returned to the client.
             lockStatus = getPermissionLocks(sessionToken).unlockPermissions(out lockTally);
@@ -218,12 +218,12 @@ namespace DataStorage.Permissions.Service
         {
             userTable = null;
             Boolean bSuccess = true;
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Users);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.User);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading =  true;
 
             IUserPermissionSource userSource =
-                getPermissionSource(sessionToken, PermissionType.Users) as IUserPermissionSource;
+                getPermissionSource(sessionToken, PermissionType.User) as IUserPermissionSource;
             if (userSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize user permission source");
             
@@ -239,7 +239,7 @@ namespace DataStorage.Permissions.Service
                 }
                 else
                 {
-                    userSource.readUserTable(ref userTable);
+                    userSource.readUserTable(out userTable);
                 }
             }
             finally
@@ -254,7 +254,7 @@ namespace DataStorage.Permissions.Service
                                                   out byte[] userTableData){
 
             userTableData = null;
-            DataStorage.Util.UserTable userTable = null;
+            DataStorage.Permissions.UserTable userTable = null;
             bool retVal = readAllUsernames( sessionToken, out userTable);
             // The table is compressed whatever the read result, and the read always returns true
             // or throws.
@@ -267,12 +267,12 @@ namespace DataStorage.Permissions.Service
             out List<PermissionRecord> elementCheckoutRecords)
         {
             Boolean bSuccess = true;
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Elements);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
 
             IElementPermissionSource elementSource =
-                getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
             
@@ -313,12 +313,12 @@ namespace DataStorage.Permissions.Service
 
             int recordsUpdated = 0;
 
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Elements);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
 
             IElementPermissionSource elementSource =
-                    getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
             
@@ -373,11 +373,11 @@ namespace DataStorage.Permissions.Service
             Stream permissionRecordsStream = null;
 
             // Get the permissions library
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Elements);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
             IElementPermissionSource elementSource =
-                    getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
 
@@ -446,7 +446,7 @@ namespace DataStorage.Permissions.Service
 
             // Construct path for destination file
             String strDestFilePath = null;
-            String strSourcePath = getPermissionPath(sessionToken, PermissionType.Elements);
+            String strSourcePath = getPermissionPath(sessionToken, PermissionType.Element);
 
             Boolean bSuccess = true;
 
@@ -484,11 +484,11 @@ namespace DataStorage.Permissions.Service
                 return false;
 
             IElementPermissionSource elementSource =
-                    getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(strSourcePath, "Failed to initialize element permission source");
 
-            SourceOption sourceOption = SourceOption.Read;
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
             elementSource.openPermissionSource(strSourcePath, sourceOption, bLockForReading);
             try
@@ -548,17 +548,17 @@ namespace DataStorage.Permissions.Service
 
             Stream permissionRecordsStream = fromClient.stream;
 
-            String permissionPath = getPermissionPath( fromClient.sessionToken, DataStorage.Util.PermissionType.Elements);
+            String permissionPath = getPermissionPath( fromClient.sessionToken, DataStorage.Permissions.PermissionType.Element);
 
             // The records are read completely from the client stream first. The source is then
             // opened for writing only once the whole stream has been consumed.
-            SourceOption sourceOption = SourceOption.Fresh;
+            SourceOption sourceOption = SourceOption.CreateNew;
             bool bLockForReading = false;
             // Writes go to the user's transactional store copy rather than the shared permission
             // file. Reads elsewhere use the shared path.
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( fromClient.sessionToken, permissionPath);
             IElementPermissionSource elementSource =
-                    getPermissionSource(fromClient.sessionToken, DataStorage.Util.PermissionType.Elements)
+                    getPermissionSource(fromClient.sessionToken, DataStorage.Permissions.PermissionType.Element)
                     as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
@@ -617,7 +617,7 @@ namespace DataStorage.Permissions.Service
             }
 
             //	Write from the list into the permissions library
-            sourceOption = SourceOption.Write;
+            sourceOption = SourceOption.OpenOrCreate;
             bLockForReading = false;
             elementSource.openPermissionSource(permissionPath, sourceOption, bLockForReading);
             try
@@ -641,12 +641,12 @@ namespace DataStorage.Permissions.Service
             out List<PermissionRecord> worksetCheckoutRecords)
         {
             Boolean bSuccess = true;
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Worksets);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Workset);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
 
             IWorksetPermissionSource worksetSource =
-                    getPermissionSource(sessionToken, PermissionType.Worksets) as IWorksetPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Workset) as IWorksetPermissionSource;
             if (worksetSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize workset permission source");
             
@@ -684,12 +684,12 @@ namespace DataStorage.Permissions.Service
             out List<ElementPermissionRequest> editingRequestRecords)
         {
             Boolean bSuccess = true;
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Requests);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Request);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
 
             IRequestPermissionSource requestSource =
-                    getPermissionSource(sessionToken, PermissionType.Requests) as IRequestPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Request) as IRequestPermissionSource;
             if (requestSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize request permission source");
             
@@ -725,7 +725,7 @@ namespace DataStorage.Permissions.Service
         {
             Boolean bSuccess = true;
             String permissionPath = getPermissionPath(sessionToken, permType);
-            SourceOption sourceOption = SourceOption.Read;
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
             // This uses a raw byte source created per call instead of the cached typed sources.
             // The using block disposes it even if the read throws before the explicit close.
@@ -794,7 +794,7 @@ namespace DataStorage.Permissions.Service
             ElementPermissionFileSource elementSource = new ElementPermissionFileSource();
             // This opens a fresh file source on the temp file rather than the cached one, so the
             // shared permission sources stay untouched.
-            elementSource.openPermissionSource(strSourcePath, SourceOption.Read, true);
+            elementSource.openPermissionSource(strSourcePath, SourceOption.Open, true);
             elementSource.readAll(recordList);
             elementSource.closePermissionSource();
 
@@ -818,16 +818,16 @@ namespace DataStorage.Permissions.Service
         public Boolean writeElementCheckoutRecords(ServiceModelSessionToken sessionToken,
                                                                   List<PermissionRecord> elementCheckoutRecords)
         {
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Elements);
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
             // Fresh is used for full replacement: the whole record set is written in one go, not
             // merged.
-            SourceOption sourceOption = SourceOption.Fresh;
+            SourceOption sourceOption = SourceOption.CreateNew;
             Boolean bLockForReading = false;
 
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( sessionToken, permissionPath);
 
             IElementPermissionSource elementSource =
-                    getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
 
@@ -864,14 +864,14 @@ namespace DataStorage.Permissions.Service
         public Boolean writeWorksetCheckoutRecords(ServiceModelSessionToken sessionToken,
                                                                  ICollection<PermissionRecord> worksetCheckoutRecords)
         {
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Worksets);
-            SourceOption sourceOption = SourceOption.Fresh;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Workset);
+            SourceOption sourceOption = SourceOption.CreateNew;
             Boolean bLockForReading = false;
 
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( sessionToken, permissionPath);
 
             IWorksetPermissionSource worksetSource =
-                    getPermissionSource(sessionToken, PermissionType.Worksets) as IWorksetPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Workset) as IWorksetPermissionSource;
             if (worksetSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize workset permission source");
             
@@ -908,14 +908,14 @@ namespace DataStorage.Permissions.Service
         public Boolean writeEditingRequestRecords(ServiceModelSessionToken sessionToken,
                                                                  IList<ElementPermissionRequest> editingRequestRecords)
         {
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Requests);
-            SourceOption sourceOption = SourceOption.Fresh;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Request);
+            SourceOption sourceOption = SourceOption.CreateNew;
             Boolean bLockForReading = false;
 
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( sessionToken, permissionPath);
 
             IRequestPermissionSource requestSource =
-                    getPermissionSource(sessionToken, PermissionType.Requests) as IRequestPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Request) as IRequestPermissionSource;
             if (requestSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize request permission source");
             
@@ -952,14 +952,14 @@ namespace DataStorage.Permissions.Service
         public Boolean writeUserTable(ServiceModelSessionToken sessionToken, UserTable userTable)
         {
 
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Users);
-            SourceOption sourceOption = SourceOption.Fresh;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.User);
+            SourceOption sourceOption = SourceOption.CreateNew;
             Boolean bLockForReading = false;
 
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( sessionToken, permissionPath);
 
             IUserPermissionSource userSource =
-                    getPermissionSource(sessionToken, PermissionType.Users) as IUserPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.User) as IUserPermissionSource;
             if (userSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize user permission source");
             
@@ -980,7 +980,7 @@ namespace DataStorage.Permissions.Service
                                                             byte[] userTableData){
 
             // The decompressed table is passed on as-is, with no null check here.
-            DataStorage.Util.UserTable userTable = CompressionUtil.decompressUserTable( userTableData);
+            DataStorage.Permissions.UserTable userTable = CompressionUtil.decompressUserTable( userTableData);
             return writeUserTable( sessionToken, userTable);
         }
 
@@ -988,7 +988,7 @@ namespace DataStorage.Permissions.Service
         public bool writeAllBytes(ServiceModelSessionToken sessionToken, PermissionType permType, byte[] rawData)
         {
             String permissionPath = getPermissionPath(sessionToken, permType);
-            SourceOption sourceOption = SourceOption.Fresh;
+            SourceOption sourceOption = SourceOption.CreateNew;
             Boolean bLockForReading = false;
             // Raw bytes are written to the user's transactional store copy, replacing its content.
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( sessionToken, permissionPath);
@@ -1034,22 +1034,22 @@ namespace DataStorage.Permissions.Service
                     PermissionSourceUtility.PermSourceMedia);
 
                 IUserPermissionSource userSource =
-                    permLocks.getPermissionSource(PermissionType.Users) as IUserPermissionSource;
+                    permLocks.getPermissionSource(PermissionType.User) as IUserPermissionSource;
                 IElementPermissionSource elementSource =
-                    permLocks.getPermissionSource(PermissionType.Elements) as IElementPermissionSource;
+                    permLocks.getPermissionSource(PermissionType.Element) as IElementPermissionSource;
                 IWorksetPermissionSource worksetSource =
-                    permLocks.getPermissionSource(PermissionType.Worksets) as IWorksetPermissionSource;
+                    permLocks.getPermissionSource(PermissionType.Workset) as IWorksetPermissionSource;
                 IRequestPermissionSource requestSource =
-                    permLocks.getPermissionSource(PermissionType.Requests) as IRequestPermissionSource;
+                    permLocks.getPermissionSource(PermissionType.Request) as IRequestPermissionSource;
                 // All four sources are needed by the helper. A missing one aborts before any
                 // source is opened.
                 if ((userSource == null) || (elementSource == null) || (worksetSource == null) || (requestSource == null))
                     throw new DataStorage.Permissions.PermissionSourceException("", "Failed to initialize permission sources");
 
-                userSource.openPermissionSource(dspu.UserPermissionPath, SourceOption.Read, false);
-                elementSource.openPermissionSource(dspu.ElementPermissionPath, SourceOption.Read, false);
-                worksetSource.openPermissionSource(dspu.WorksetPermissionPath, SourceOption.Read, false);
-                requestSource.openPermissionSource(dspu.RequestPermissionPath, SourceOption.Read, false);
+                userSource.openPermissionSource(dspu.UserPermissionPath, SourceOption.Open, false);
+                elementSource.openPermissionSource(dspu.ElementPermissionPath, SourceOption.Open, false);
+                worksetSource.openPermissionSource(dspu.WorksetPermissionPath, SourceOption.Open, false);
+                requestSource.openPermissionSource(dspu.RequestPermissionPath, SourceOption.Open, false);
                 // The session token must be a ServiceSessionToken for the user name. Any other
                 // type makes the cast null and the access throws.
                 ElementPermissionHelper helper =
@@ -1062,7 +1062,7 @@ namespace DataStorage.Permissions.Service
                 List<PermissionRecord> borrowedElements = new List<PermissionRecord>();
                 List<WorksetElementId> borrowedWorksets = new List<WorksetElementId>();
                 UserTable userTable = null;  /* Make sure to READ before calling getPermissionRecords() */
-                userSource.readUserTable(ref userTable);
+                userSource.readUserTable(out userTable);
                 helper.getPermissionRecords(grantedElements, grantedUndefinedElements, borrowedElements, borrowedWorksets);
                 permissionsUpdates =
                     new PermissionsUpdates(grantedElements, grantedUndefinedElements,
@@ -1173,12 +1173,12 @@ namespace DataStorage.Permissions.Service
             deletedElements = null;
 
             Boolean bSuccess = false;
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Elements);
-            SourceOption sourceOption = SourceOption.Read;
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = true;
 
             IElementPermissionSource elementSource =
-                    getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
             
@@ -1258,16 +1258,16 @@ namespace DataStorage.Permissions.Service
                                                         List<PermissionRecord> deletedPermissionRecList)
         {
             Boolean bSuccess = false;
-            String permissionPath = getPermissionPath(sessionToken, PermissionType.Elements);
+            String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
             // The source opens with the Read option on the user's transactional copy, yet updated
             // records are written through it. An empty source writes nothing and returns false.
-            SourceOption sourceOption = SourceOption.Read;
+            SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = false;
 
             permissionPath = TransactionalSafety.PermissionFilePathInUsersTransactionalStore( sessionToken, permissionPath);
 
             IElementPermissionSource elementSource =
-                    getPermissionSource(sessionToken, PermissionType.Elements) as IElementPermissionSource;
+                    getPermissionSource(sessionToken, PermissionType.Element) as IElementPermissionSource;
             if (elementSource == null)
                 throw new PermissionSourceException(permissionPath, "Failed to initialize element permission source");
             
@@ -1341,7 +1341,7 @@ namespace DataStorage.Permissions.Service
             out byte[] userTableData, out byte[] worksetCheckoutRecordsData){
                 userTableData = null;
                 worksetCheckoutRecordsData = null;
-                DataStorage.Util.UserTable userTable = null;
+                DataStorage.Permissions.UserTable userTable = null;
                 List<PermissionRecord> worksetCheckoutRecords = null;
                 bool bSuccess = readAllUsernamesAndAllWorksetCheckoutRecords( sessionToken, out userTable,
                                                                               out worksetCheckoutRecords);
@@ -1367,7 +1367,7 @@ namespace DataStorage.Permissions.Service
         [SoapFaultExceptionHandling(Exception = typeof(DataStorage.Permissions.PermissionSourceCorruptionException), Fault = typeof(DataStorage.Permissions.PermissionSourceCorruptionFault))]
         public void writeAllUsernamesAndAllWorksetCheckoutRecords_Data( DataStorageDataContract.ServiceModelSessionToken sessionToken, 
                                                               byte[] userTableData, byte[] worksetCheckoutRecordsData){
-                DataStorage.Util.UserTable userTable = CompressionUtil.decompressUserTable( userTableData);
+                DataStorage.Permissions.UserTable userTable = CompressionUtil.decompressUserTable( userTableData);
                 List<PermissionRecord> worksetCheckoutRecords = new List<PermissionRecord>();
                 if( !CompressionUtil.decompressWorksetPermissionRecordCollection( worksetCheckoutRecordsData, worksetCheckoutRecords))
                     worksetCheckoutRecords = null;
