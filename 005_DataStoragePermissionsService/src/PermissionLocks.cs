@@ -359,8 +359,8 @@ namespace DataStorage.Permissions.Service
             GC.SuppressFinalize(this);
         }
         /// <summary>
-        /// Sources are destroyed through PermissionSourceUtility and the lock is released to the
-        /// Castle factory. Each field is then nulled, so a second Dispose does nothing.
+        /// Sources are destroyed through PermissionSourceUtility and the lock is disposed.
+        /// Each field is then nulled, so a second Dispose does nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -381,7 +381,7 @@ namespace DataStorage.Permissions.Service
 
                 if (mLock != null)
                 {
-                    CastleClassFactory.Instance.Release(mLock);
+                    mLock.Dispose();
                     mLock = null;
                 }
             }
