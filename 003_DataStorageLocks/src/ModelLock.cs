@@ -38,7 +38,7 @@ namespace DataStorageLocks
         aldb.openDB(true);
         checkWhetherCreateCanProceed();
 
-        bResult = mldb.createDB(sessionToken.ModelPath, lockKind, false);
+        mldb.createDB(sessionToken.ModelPath, lockKind, false);
       }
       catch (DataStorageException)
       {

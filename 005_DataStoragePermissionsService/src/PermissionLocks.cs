@@ -53,7 +53,7 @@ namespace DataStorage.Permissions.Service
         }
 
         /// <summary>
-        /// Returns true only when a new lock database was created. A model-lock database exception
+        /// Returns true once the lock database is there; an existing one keeps its locks. A model-lock database exception
         /// is reported as false rather than thrown, and any other storage exception propagates.
         /// </summary>
         public bool CreateLockDatabases()
@@ -104,7 +104,7 @@ namespace DataStorage.Permissions.Service
         }
 
         /// <summary>
-        /// Returns null for a type outside DotNetActiveList..Last. Otherwise it creates the source
+        /// Returns null for a type outside FirstPermissionType..LastPermissionType. Otherwise it creates the source
         /// on first request and reuses the same instance for that type afterwards.
         /// </summary>
         public IPermissionSource getPermissionSource(DataStorage.Permissions.PermissionType permType)
@@ -118,7 +118,7 @@ namespace DataStorage.Permissions.Service
                 return null;
             }
 
-            // Types start at DotNetActiveList, so subtracting one makes the index zero-based.
+            // Types start at FirstPermissionType, so subtracting one makes the index zero-based.
             permIndex = (int)permType - 1;
             if (Object.ReferenceEquals(mPermissionSources[permIndex], null))
             {
@@ -140,7 +140,7 @@ namespace DataStorage.Permissions.Service
             using (BlockTimer timer = new BlockTimer(MethodBase.GetCurrentMethod()))
             {
                 // The early return happens before any lock attempt, so a holder asking again gets
-                // LockAlreadyHeld instead of an exception from the lock layer.
+                // WasLocked instead of an exception from the lock layer.
                 ModelLockOption lockOption = getLockOption();
                 // This is returned if in any lock
                 if ((bReadOnly && LockUtilities.IsModelLockForReadOrWrite((uint)lockOption)) ||
@@ -149,7 +149,7 @@ namespace DataStorage.Permissions.Service
                     return LockStatus.WasLocked;
                 }
 
-                // Stays Failure only if the lock call neither succeeds nor throws one of the
+                // Stays Unknown only if the lock call neither succeeds nor throws one of the
                 // handled exceptions. In the shown paths it is always overwritten or the exception
                 // is rethrown.
                 LockStatus rootLockStatus = LockStatus.Unknown;
@@ -267,7 +267,7 @@ namespace DataStorage.Permissions.Service
             uint lockEmptyTally = 0;
             uint permsLockOptions = 0;
 
-            // The tally below depends on the current lock option. With NoLock the method returns
+            // The tally below depends on the current lock option. With LockNone the method returns
             // and lockTally stays 0.
             ModelLockOption curPermissionsLockOption = (ModelLockOption)getLockOption();
 
@@ -277,7 +277,7 @@ namespace DataStorage.Permissions.Service
                 return;
             }
 
-            // One pass per permission type, from DotNetActiveList through Last inclusive.
+            // One pass per permission type, from FirstPermissionType through LastPermissionType inclusive.
             // totalTest therefore ends up equal to the number of types.
             for (DataStorage.Permissions.PermissionType permType = DataStorage.Permissions.PermissionType.FirstPermissionType; permType <= DataStorage.Permissions.PermissionType.LastPermissionType; ++permType)
             {

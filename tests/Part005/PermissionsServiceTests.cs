@@ -91,14 +91,14 @@ namespace Security.Tests.Part005
                 var alice = TestStorage.Token(model, "alice");
                 var bob = TestStorage.Token(model, "bob");
                 uint tally = 0;
-                Call(s => s.createPermissions(alice));
+                Assert.True(Call(s => s.createPermissions(alice)));
                 Assert.True(File.Exists(Path.Combine(TestStorage.Root, model, "Permissions", "PermissionsLock.lck")));
 
                 Assert.Equal(LockStatus.Locked, Call(s => s.lockPermissions(alice, false, out tally)));
                 Assert.Equal(0x04040404u, tally); // 4 stores tested, all under a write lock, all empty
                 Assert.Equal(LockStatus.Busy, Call(s => s.lockPermissions(bob, false, out tally)));
                 Assert.Equal(LockStatus.WasLocked, Call(s => s.lockPermissions(alice, false, out tally)));
-                Call(s => s.createPermissions(bob)); // keeps alice's lock
+                Assert.True(Call(s => s.createPermissions(bob))); // keeps alice's lock
                 Assert.Equal(LockStatus.Busy, Call(s => s.lockPermissions(bob, true, out tally)));
 
                 Assert.Equal(LockStatus.Unlocked, Call(s => s.unlockPermissions(alice)));
