@@ -57,7 +57,7 @@ namespace DataStorageUtility
         /// </summary>
         public static bool isModelSubFolder(string storagePath, out string owningModel)
         {
-            string root = Path.GetFullPath(new DataStorageServiceSettings().DefaultStoragePath).TrimEnd('/', '\\');
+            string root = fullStorageRoot();
             string parent = Path.GetDirectoryName(Path.GetFullPath(storagePath).TrimEnd('/', '\\'));
             while (parent != null && parent.Length > root.Length)
             {
@@ -78,7 +78,7 @@ namespace DataStorageUtility
         /// </summary>
         public static void getListOfDescendantModels(string folderPath, List<string> modelPaths)
         {
-            string root = Path.GetFullPath(new DataStorageServiceSettings().DefaultStoragePath).TrimEnd('/', '\\');
+            string root = fullStorageRoot();
             string start = Path.GetFullPath(getFolderStoragePathUsingFolderPath(folderPath));
             if (Directory.Exists(start))
                 addDescendantModels(root, start, modelPaths);
@@ -93,6 +93,11 @@ namespace DataStorageUtility
                 else
                     addDescendantModels(root, child, modelPaths);
             }
+        }
+
+        private static string fullStorageRoot()
+        {
+            return Path.GetFullPath(new DataStorageServiceSettings().DefaultStoragePath).TrimEnd('/', '\\');
         }
 
         private static string relativeToRoot(string root, string path)
