@@ -831,8 +831,8 @@ namespace DataStorageLocks
         /// </summary>
         private void unifyLockPath(ref string lockPath)
         {
-            // Replace all DirectorySeparatorChar (under PC is '\') with  AltDirectorySeparatorChar ('/').
-            lockPath = lockPath.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Replace all '\' with AltDirectorySeparatorChar ('/').
+            lockPath = lockPath.Replace('\\', Path.AltDirectorySeparatorChar);
 
             // Delete the 'AltDirectorySeparatorChar' at the tail.
             lockPath = lockPath.TrimEnd(Path.AltDirectorySeparatorChar);

@@ -110,6 +110,7 @@ namespace Security.Tests.Part003
                 locks.Lock(bob, ModelLockKind.DATA_CHANGE, (uint)ModelLockOption.LockRead);
                 Assert.Throws<DataStorageAdminLockBusyException>(() => locks.Lock(bob, ModelLockKind.DATA_CHANGE, (uint)ModelLockOption.LockWrite));
                 Assert.Throws<DataStorageAdminAlreadyLockedException>(() => admin.lockFolder("F", AdminLockOptions.LockRead, false));
+                Assert.Throws<DataStorageAdminAlreadyLockedException>(() => admin.lockModel(model.Replace('/', '\\'), AdminLockOptions.LockRead, false));
                 Assert.Throws<DataStorageAdminAlreadyLockedException>(() => admin.lockServer(AdminLockOptions.LockRead));
                 Assert.Throws<DataStorageAdminAlreadyLockedException>(() => admin.cancelLockModel(model));
                 admin.unlockModel(model, false);
