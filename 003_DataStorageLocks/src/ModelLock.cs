@@ -38,7 +38,7 @@ namespace DataStorageLocks
         aldb.openDB(true);
         checkWhetherCreateCanProceed();
 
-        mldb.createDB(sessionToken.ModelPath, lockKind, false);
+        bResult = mldb.createDB(sessionToken.ModelPath, lockKind, true);
       }
       catch (DataStorageException)
       {

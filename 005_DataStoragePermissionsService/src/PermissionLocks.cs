@@ -46,14 +46,14 @@ namespace DataStorage.Permissions.Service
             mSessionToken = sessionToken;
             PermissionUtils = new DataStoragePermissionsUtils(sessionToken.ModelPath, PermissionSourceUtility.PermSourceMedia);
             // Sized by the numeric value of PermissionType.LastPermissionType. getPermissionSource maps each
-            // type to index (int)permType - 1, so the first type lands at slot 0 and Last at the
+            // type to index (int)permType - 1, so the first type lands at slot 0 and LastPermissionType at the
             // final slot.
             mPermissionSources = new IPermissionSource[(int)PermissionType.LastPermissionType];
             mLock = null;
         }
 
         /// <summary>
-        /// Returns true once the lock database is there; an existing one keeps its locks. A model-lock database exception
+        /// Returns true only when a new lock database was created. A model-lock database exception
         /// is reported as false rather than thrown, and any other storage exception propagates.
         /// </summary>
         public bool CreateLockDatabases()

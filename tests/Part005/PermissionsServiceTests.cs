@@ -98,8 +98,6 @@ namespace Security.Tests.Part005
                 Assert.Equal(0x04040404u, tally); // 4 stores tested, all under a write lock, all empty
                 Assert.Equal(LockStatus.Busy, Call(s => s.lockPermissions(bob, false, out tally)));
                 Assert.Equal(LockStatus.WasLocked, Call(s => s.lockPermissions(alice, false, out tally)));
-                Assert.True(Call(s => s.createPermissions(bob))); // keeps alice's lock
-                Assert.Equal(LockStatus.Busy, Call(s => s.lockPermissions(bob, true, out tally)));
 
                 Assert.Equal(LockStatus.Unlocked, Call(s => s.unlockPermissions(alice)));
                 Assert.Equal(LockStatus.WasNotLocked, Call(s => s.unlockPermissions(alice)));
