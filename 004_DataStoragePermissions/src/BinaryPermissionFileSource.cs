@@ -57,7 +57,7 @@ namespace DataStorage.Permissions
 			try
 			{
 				mFileStream.beginAtomWrite();
-                mFileStream.SetLength(0);
+				mFileStream.SetLength(0);
 				mFileStream.Write(rawData, 0, rawData.Length);
 				// Flush comes before the atomic write ends, so all bytes are written first.
 				mFileStream.Flush();

@@ -819,7 +819,7 @@ namespace DataStorage.Permissions.Service
                                                                   List<PermissionRecord> elementCheckoutRecords)
         {
             String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
-            // Fresh is used for full replacement: the whole record set is written in one go, not
+            // CreateNew is used for full replacement: the whole record set is written in one go, not
             // merged.
             SourceOption sourceOption = SourceOption.CreateNew;
             Boolean bLockForReading = false;
@@ -1259,7 +1259,7 @@ namespace DataStorage.Permissions.Service
         {
             Boolean bSuccess = false;
             String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
-            // The source opens with the Read option on the user's transactional copy, yet updated
+            // The source opens with the Open option on the user's transactional copy, yet updated
             // records are written through it. An empty source writes nothing and returns false.
             SourceOption sourceOption = SourceOption.Open;
             Boolean bLockForReading = false;

@@ -26,7 +26,7 @@ internal static unsafe class Program
         Print("setSessionInvariants", Module1.setSessionInvariants(S(Path.Combine(Path.GetTempPath(), "dashboard-cache")), S(server), 1033));
         Print("setUserIdentity", Module1.setUserIdentity(S("sample.user"), S("sample-access-token"), S("sample-password"), S("sample-consumer-secret")));
         Module1.setPIRevitFileName(S("SampleBuilding.model"));
-        Print("setPIRevitFileName", "(void)");
+        Print(nameof(Module1.setPIRevitFileName), "(void)");
         Print("setPIWeatherStation", Module1.setPIWeatherStation(S("Station 725030")));
         Print("setPILongitude", Module1.setPILongitude(-73.97f));
         Print("setPILatitude", Module1.setPILatitude(40.78f));
@@ -56,7 +56,7 @@ internal static unsafe class Program
         Print("setBAHVACSystemId", "(void)");
         Module1.setBAHVACSystem(S("Central VAV"));
         Print("setBAHVACSystem", "(void)");
-        Print("requestGBSAnaysisRun " + input, Module1.requestGBSAnaysisRun(S(input)));
+        Print(nameof(Module1.requestGBSAnaysisRun) + " " + input, Module1.requestGBSAnaysisRun(S(input)));
         Print("isServerOnline " + server, Module1.isServerOnline(S(server)));
         bool handled = false;
         IntPtr answer = Module1.handleHwndSourceHook(IntPtr.Zero, 135, IntPtr.Zero, IntPtr.Zero, ref handled);

@@ -75,7 +75,7 @@ public unsafe class DashboardTests
         });
         Assert.Equal(new object[] { "Station 1", -1.5f, 51.5f, 4, "School", 2, "24/7", "a.model", 2057, true, "1 Road", 100.5, 200.5, 300.5, 0.25f, 1.5f, 0.2f, 3, "VAV" },
             Values("PIWeatherStation", "PILongitude", "PILatitude", "PIBuildingTypeId", "PIBuildingType", "PIBuildingOperatingScheduleId",
-                "PIBuildingOperatingSchedule", "PIRevitFileName", "PICultureInfoIdentifier", "SIUnitType", "BAProjectAddress", "BAFloorArea",
+                "PIBuildingOperatingSchedule", nameof(CEAResultsCtrlLibrary.CEAResultsCtrl.SetPIRevitFileName).Substring(3), "PICultureInfoIdentifier", "SIUnitType", "BAProjectAddress", "BAFloorArea",
                 "BAExternalWallArea", "BARoofArea", "BAExteriorWindowWallRatio", "BAFuelCost", "BAElectricCost", "BAHVACSystemId", "BAHVACSystem"));
     }
 

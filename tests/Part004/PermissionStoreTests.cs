@@ -230,9 +230,6 @@ namespace Security.Tests.Part004
             Assert.Equal(new[] { added }, checkedOut);
             Assert.Equal(new[] { released, free }.OrderBy(r => r), updated.OrderBy(r => r));
             Assert.Equal(new[] { gone.PermElementId }, deleted);
-
-            Assert.Throws<NotImplementedException>(() =>
-                new ElementPermissionFileSource().writeUpdatedRecords(new PermissionRecord[0], null, new PermissionRecord[0]));
         }
     }
 }

@@ -21,10 +21,6 @@ namespace Autodesk.Social.Core.ExceptionHandling
             {
                 invocation.Proceed();
             }
-            catch (FaultException)
-            {
-                throw;
-            }
             catch (Exception ex)
             {
                 Type fault = findFault(invocation.MethodInvocationTarget, ex.GetType())
