@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using DataStorage.Permissions;
 using DataStorageDataContract;
 using DataStorageUtility;
 using DataStorageUtility.Settings;
@@ -10,8 +11,8 @@ using DataStorageUtility.Settings;
 namespace Security.Tests
 {
     /// <summary>
-    /// Test helpers: the storage root the tests' App.config names, a fresh model in it, and the
-    /// server's mode switches set for one test.
+    /// Test helpers: the storage root the tests' App.config names, a fresh model in it, an element
+    /// record, and the server's mode switches set for one test.
     /// </summary>
     public static class TestStorage
     {
@@ -31,6 +32,15 @@ namespace Security.Tests
         public static ServiceModelSessionToken Token(string modelPath, string user)
         {
             return new ServiceModelSessionToken(modelPath, user, "machine", Guid.NewGuid().ToString());
+        }
+
+        /// <summary>
+        /// An element record with a new id: held by user (-1 for no one) since episode.
+        /// </summary>
+        public static PermissionRecord Element(int id, short user, int episode)
+        {
+            return new PermissionRecord(new InvariantElementId(new GUIDValue(Guid.NewGuid()), new OriginalElementId(id)),
+                new ElementPermissionInfo(new UserId(user), new EpisodeId(episode)));
         }
 
         /// <summary>

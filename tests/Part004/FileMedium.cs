@@ -23,9 +23,13 @@ namespace Security.Tests.Part004
                 new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, appConfig) });
         });
 
-        public static void Run(CrossAppDomainDelegate code)
+        /// <summary>
+        /// Runs the test here, on the SQLite medium, and again on the file medium.
+        /// </summary>
+        public static void OnBothMedia(CrossAppDomainDelegate test)
         {
-            sDomain.Value.DoCallBack(code);
+            test();
+            sDomain.Value.DoCallBack(test);
         }
     }
 }

@@ -6,6 +6,8 @@ using DataStorage.Permissions;
 using DataStorage.Permissions.Utility;
 using DataStorageUtility;
 using Xunit;
+using static Security.Tests.Part004.FileMedium;
+using static Security.Tests.TestStorage;
 
 namespace Security.Tests.Part004
 {
@@ -16,12 +18,6 @@ namespace Security.Tests.Part004
     /// </summary>
     public class PermissionStoreTests
     {
-        private static void OnBothMedia(CrossAppDomainDelegate test)
-        {
-            test();
-            FileMedium.Run(test);
-        }
-
         private static string PathOf(string model, PermissionType type)
         {
             return new DataStoragePermissionsUtils(model, PermissionSourceUtility.PermSourceMedia).getPermissionPath(type);
@@ -34,12 +30,6 @@ namespace Security.Tests.Part004
             source.openPermissionSource(PathOf(model, type), option, readOnly);
             try { use(source); }
             finally { source.closePermissionSource(); PermissionSourceUtility.destroyPermissionSource(source); }
-        }
-
-        private static PermissionRecord Element(int id, short user, int episode)
-        {
-            return new PermissionRecord(new InvariantElementId(new GUIDValue(Guid.NewGuid()), new OriginalElementId(id)),
-                new ElementPermissionInfo(new UserId(user), new EpisodeId(episode)));
         }
 
         private static List<PermissionRecord> ReadElements(string model)

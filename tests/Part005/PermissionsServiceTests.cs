@@ -15,6 +15,8 @@ using DataStorageDataContract;
 using DataStorageUtility;
 using Security.Tests.Part004;
 using Xunit;
+using static Security.Tests.Part004.FileMedium;
+using static Security.Tests.TestStorage;
 
 namespace Security.Tests.Part005
 {
@@ -29,18 +31,6 @@ namespace Security.Tests.Part005
         {
             using (var service = new PermissionsCentralService())
                 return call(service);
-        }
-
-        private static void OnBothMedia(CrossAppDomainDelegate test)
-        {
-            test();
-            FileMedium.Run(test);
-        }
-
-        private static PermissionRecord Element(int id, short user, int episode)
-        {
-            return new PermissionRecord(new InvariantElementId(new GUIDValue(Guid.NewGuid()), new OriginalElementId(id)),
-                new ElementPermissionInfo(new UserId(user), new EpisodeId(episode)));
         }
 
         private static InvariantElementId Id(PermissionRecord record) { return (InvariantElementId)record.PermElementId; }
