@@ -52,10 +52,11 @@ namespace DataStorageUtility
         {
             if (!ServerDebugMode.IsTransactionalSafetyEnabled())
                 return;
+            string userFolder = userPermissionsPath(sessionToken);
             for (PermissionType permType = PermissionType.FirstPermissionType; permType <= PermissionType.LastPermissionType; ++permType)
             {
                 string sharedPath = permissionsUtils.getPermissionPath(permType);
-                string userPath = PermissionFilePathInUsersTransactionalStore(sessionToken, sharedPath);
+                string userPath = Path.Combine(userFolder, Path.GetFileName(sharedPath));
                 if (File.Exists(sharedPath))
                     File.Copy(sharedPath, userPath, true);
                 else
