@@ -37,7 +37,7 @@ namespace DataStorage.Permissions
 				request.RequestId = new PermissionRequestId(new GUIDValue(Guid.NewGuid()));
 				request.UserId = userId;
 				request.ElementIdSet = elemIdSet;
-				// Local time is used, not UTC.
+				// TimeStamp converts the local time to UTC.
 				request.CreationTimeStamp = new TimeStamp(DateTime.Now);
 
 				//cache request

@@ -14,8 +14,10 @@ namespace Security.Tests.Part004
     /// <summary>
     /// The permission stores as the service opens them: PermissionSourceUtility's configured source
     /// on the store path of the configured medium. Store tests run on SQLite (the shipped config)
-    /// and again on the file medium.
+    /// and again on the file medium. They run alone, as one of them sets the local time zone.
     /// </summary>
+    [CollectionDefinition(nameof(PermissionStoreTests), DisableParallelization = true)]
+    [Collection(nameof(PermissionStoreTests))]
     public class PermissionStoreTests
     {
         private static string PathOf(string model, PermissionType type)
@@ -90,7 +92,10 @@ namespace Security.Tests.Part004
                 With<IUserPermissionSource>(model, PermissionType.User, SourceOption.CreateNew, false, s => s.writeUserTable(users));
                 With<IUserPermissionSource>(model, PermissionType.User, SourceOption.Open, true, s => s.readUserTable(out read));
                 Assert.Equal(users.getAllNames(), read.getAllNames());
+                UserName name;
+                Assert.False(read.getName(UserId.NoOne, out name));
             });
+            Assert.Equal(4, new UserName("ann").serializationByteCount(System.Text.Encoding.UTF8));
         }
 
         private static ElementPermissionRequest Request(Guid id)
@@ -113,6 +118,17 @@ namespace Security.Tests.Part004
                 With<IRequestPermissionSource>(model, PermissionType.Request, SourceOption.Open, true, s => s.readAll(read));
                 Assert.Equal(requests, read);
             });
+
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                ulong now = new TimeStamp(DateTime.UtcNow).asUlong();
+                With<IRequestPermissionSource>(TestStorage.NewModel(), PermissionType.Request, SourceOption.CreateNew, false, s =>
+                    Assert.InRange(new RequestManager(s).placeRequest(Request(Guid.Empty).ElementIdSet, new UserId(1)).CreationTimeStamp.asUlong(), now - 60, now + 60));
+            }
+            finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
         }
 
         [Fact]

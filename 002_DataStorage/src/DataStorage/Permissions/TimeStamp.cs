@@ -46,11 +46,11 @@ namespace DataStorage.Permissions
     }
 
     /// <summary>
-    /// The kind is relabelled as UTC, not converted, so a local time is read as if it were UTC.
+    /// A local time is converted to UTC first.
     /// </summary>
     public void assign(DateTime dt)
     {
-      var dtb = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
+      var dtb = dt.ToUniversalTime();
       var td = dtb.Subtract(sUTCStartDate);
       long ticks = td.Ticks;
       // Dates at or before the epoch clamp to 0, which also keeps the negative tick count from

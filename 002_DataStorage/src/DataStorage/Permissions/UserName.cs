@@ -65,7 +65,7 @@ namespace DataStorage.Permissions
     #region SerializationBytesCount
     public int serializationByteCount(Encoding encoding)
     {
-      return 1 + (string.IsNullOrEmpty(mName) ? 0 : (mName.Length * encoding.GetByteCount(mName)));
+      return 1 + (string.IsNullOrEmpty(mName) ? 0 : encoding.GetByteCount(mName));
     }
     #endregion
 

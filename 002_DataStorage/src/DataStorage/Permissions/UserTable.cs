@@ -114,7 +114,7 @@ namespace DataStorage.Permissions
       if (!userId.isValid())
         throw new ArgumentException("userId is not valid");
       userName = null;
-      if (userId.asShort() < mIdToNameList.Count)
+      if (userId.asShort() >= 0 && userId.asShort() < mIdToNameList.Count)
       {
         // Returns a copy, so callers cannot change the name stored in the table.
         userName = new UserName(mIdToNameList[userId.asShort()]);

@@ -161,12 +161,14 @@ namespace DataStorage.Permissions.Utility
         }
 
         /// <summary>
-        /// Hash is by dictionary reference while Equals compares contents, so equal sets can hash
-        /// differently and should not be used as hash keys.
+        /// Hash is by contents, as Equals compares contents.
         /// </summary>
         public override int GetHashCode()
         {
-            return m_set.GetHashCode();
+            int hash = Count;
+            foreach ( T item in m_set.Keys )
+                hash = hash * 31 + item.GetHashCode();
+            return hash;
         }
 
 
@@ -228,13 +230,14 @@ namespace DataStorage.Permissions.Utility
             #region IEnumerator Members
 
             /// <summary>
-            /// Resetting goes through a boxed copy of the wrapped struct enumerator, so the wrapped
-            /// field itself is not reset.
+            /// Resetting goes through a boxed copy of the wrapped struct enumerator, so the reset copy
+            /// is stored back into the wrapped field.
             /// </summary>
             public void Reset()
             {
                 System.Collections.IEnumerator enumerator = mEnumerator as System.Collections.IEnumerator;
                 enumerator.Reset();
+                mEnumerator = (SortedDictionary<T, T>.KeyCollection.Enumerator)enumerator;
             }
 
             #endregion
