@@ -297,7 +297,7 @@ namespace DataStorage.Permissions.Service
                 {
                     lockReadOnlyTally++;
                     fileOpenOption = SourceOption.Open;
-                    allowGenerateDB = true;
+                    allowGenerateDB = !LockUtilities.IsModelLockForWrite((uint)curPermissionsLockOption);
                 }
 
                 // The source is reused across calls through getPermissionSource and is closed in

@@ -35,10 +35,14 @@ namespace DataStorage.Permissions.Service
             DataStorageLocks.LockUtilities.CreateLockFileIfMissing(sessionToken,
                 m_permissionsLockKind);
             // A single PermissionLocks is cached per service instance. A call with a different
-            // session token replaces it, and the previous instance is not disposed here.
+            // session token replaces it, and the previous instance is disposed.
             if ((m_permLocks == null) ||
                 (!m_permLocks.hasSameSessionToken(sessionToken)))
+            {
+                if (m_permLocks != null)
+                    m_permLocks.Dispose();
                 m_permLocks = new DataStorage.Permissions.Service.PermissionLocks(sessionToken);
+            }
             return m_permLocks;
         }
 
@@ -794,14 +798,20 @@ namespace DataStorage.Permissions.Service
             ElementPermissionFileSource elementSource = new ElementPermissionFileSource();
             // This opens a fresh file source on the temp file rather than the cached one, so the
             // shared permission sources stay untouched.
-            elementSource.openPermissionSource(strSourcePath, SourceOption.Open, true);
-            elementSource.readAll(recordList);
-            elementSource.closePermissionSource();
+            try
+            {
+                elementSource.openPermissionSource(strSourcePath, SourceOption.Open, true);
+                elementSource.readAll(recordList);
+            }
+            finally
+            {
+                elementSource.closePermissionSource();
 
-            // Delete the temp files
-            File.Delete(strSourcePath);
-            if (!String.IsNullOrEmpty(tempFileName))
-                File.Delete(tempFileName);
+                // Delete the temp files
+                File.Delete(strSourcePath);
+                if (!String.IsNullOrEmpty(tempFileName))
+                    File.Delete(tempFileName);
+            }
 
             // Write all the information in one go to the element permissions
             return writeElementCheckoutRecords(sessionToken, recordList);
@@ -1384,7 +1394,7 @@ namespace DataStorage.Permissions.Service
 
         /// <summary>
         /// Only the cached PermissionLocks is released. Instances replaced earlier by a token
-        /// change are not disposed here.
+        /// change were disposed when they were replaced.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
