@@ -14,10 +14,8 @@ namespace Security.Tests.Part004
     /// <summary>
     /// The permission stores as the service opens them: PermissionSourceUtility's configured source
     /// on the store path of the configured medium. Store tests run on SQLite (the shipped config)
-    /// and again on the file medium. They run alone, as one of them sets the local time zone.
+    /// and again on the file medium.
     /// </summary>
-    [CollectionDefinition(nameof(PermissionStoreTests), DisableParallelization = true)]
-    [Collection(nameof(PermissionStoreTests))]
     public class PermissionStoreTests
     {
         private static string PathOf(string model, PermissionType type)
