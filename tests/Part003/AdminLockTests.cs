@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -149,6 +150,26 @@ namespace Security.Tests.Part003
                 admin.lockModel(noData, AdminLockOptions.LockReadWrite, true);
                 admin.lockModel(noPerm, AdminLockOptions.LockRead, true);
                 Assert.Equal(2, admin.AllRecords().Count(r => r.Status == LockStatus.Locked));
+            }
+        }
+
+        [Fact]
+        public void AdminsUnderDifferentRegionalSettingsReadOneAnothersLocks()
+        {
+            CultureInfo own = CultureInfo.CurrentCulture;
+            try
+            {
+                using (var admin = new AdminLock())
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo("ko-KR");
+                    admin.lockServer(AdminLockOptions.LockRead);
+                    CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                    Assert.InRange(admin.checkLockState(AdminLockLevels.ServerLock, "", null, null).TimeStamp, DateTime.Now.AddMinutes(-1), DateTime.Now);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = own;
             }
         }
     }

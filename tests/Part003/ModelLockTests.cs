@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using DataStorageLocks;
 using DataStorageLocks.Exceptions;
@@ -90,6 +91,30 @@ namespace Security.Tests.Part003
                 locks.UpgradeLockToExclusive(alice, Data);
                 Assert.EndsWith("|False", File.ReadAllLines(Path.Combine(TestStorage.Root, model, "DATA_CHANGELock.lck"))[0]);
                 Assert.Throws<DataStorageModelAlreadyLockedException>(() => locks.UpgradeLockToExclusive(alice, Data));
+            }
+        }
+
+        [Fact]
+        public void UsersUnderDifferentRegionalSettingsReadOneAnothersLocks()
+        {
+            string model = TestStorage.NewModel();
+            var alice = TestStorage.Token(model, "alice");
+            CultureInfo own = CultureInfo.CurrentCulture;
+            try
+            {
+                using (var locks = new ModelLock())
+                {
+                    locks.Create(alice, Data);
+                    CultureInfo.CurrentCulture = new CultureInfo("ko-KR");
+                    locks.Lock(alice, Data, Read | Shared);
+                    CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                    locks.Lock(TestStorage.Token(model, "bob"), Data, Read | Shared);
+                    Assert.True(locks.IsLocked(alice, Data));
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = own;
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security;
@@ -435,10 +436,9 @@ namespace DataStorageLocks.LockDatabases
 
                 string strLockPath = strFields[0];
                 AdminLockOptions enLockOption = (AdminLockOptions)Enum.Parse(typeof(AdminLockOptions), strFields[1]);
-                // The timestamp is written with DateTime.ToString() and read with DateTime.Parse,
-                // both under the current culture, so the file must be read with the culture
-                // settings it was written under.
-                DateTime oTimeStamp = DateTime.Parse(strFields[2]);
+                // The timestamp is written in the round-trip format and read under the invariant
+                // culture, so admins under any regional settings read the same time.
+                DateTime oTimeStamp = DateTime.Parse(strFields[2], CultureInfo.InvariantCulture);
                 LockStatus enStatus = (LockStatus)Enum.Parse(typeof(LockStatus), strFields[3]);
 
                 // Strips the level marker from the path; a server record ends up with an empty
@@ -466,7 +466,7 @@ namespace DataStorageLocks.LockDatabases
             sb.AppendFormat("{0}|{1}|{2}|{3}",
                 getStorageStringFromLockPathAndLevel(rec.LockPath, rec.LockLevel),
                 Enum.GetName(typeof(AdminLockOptions), rec.LockOption),
-                rec.TimeStamp.ToString(),
+                rec.TimeStamp.ToString("o", CultureInfo.InvariantCulture),
                 Enum.GetName(typeof(LockStatus), rec.Status));
 
             return sb.ToString(0, sb.Length);

@@ -1,6 +1,7 @@
 namespace DataStorageLocks.LockDatabases {
     using DataStorage.Permissions;
     using System;
+    using System.Globalization;
 
     /// <summary>
     /// Immutable snapshot of one model lock holder; all properties are set only by the constructor.
@@ -20,13 +21,14 @@ namespace DataStorageLocks.LockDatabases {
 
         /// <summary>
         /// Prints user, flag names, timestamp and upgrade state separated by pipes; the timestamp
-        /// uses the current culture's format, and an option with no flags leaves an empty field.
+        /// is in the round-trip format, the same under every culture, and an option with no flags
+        /// leaves an empty field.
         /// </summary>
         public override string ToString() {
             return string.Format("{0}|{1}|{2}|{3}",
                                             UserName.asString(),
                                             LockUtilities.LockOptionToString(Option),
-                                            TimeStamp.ToString(),
+                                            TimeStamp.ToString("o", CultureInfo.InvariantCulture),
                                             IsUpgrading.ToString()
                 );
         }

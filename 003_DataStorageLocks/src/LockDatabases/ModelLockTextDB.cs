@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security;
@@ -381,9 +382,9 @@ namespace DataStorageLocks.LockDatabases
 
                 UserName oUsername = new UserName(strFields[0]);
                 uint oLockLevel = LockUtilities.StringToLockOption(strFields[1]);
-                // Parsed under the current culture, so it must match the culture in force when the
-                // line was written.
-                DateTime oTimeStamp = DateTime.Parse(strFields[2]);
+                // Parsed under the invariant culture, so users under any regional settings read the
+                // same time.
+                DateTime oTimeStamp = DateTime.Parse(strFields[2], CultureInfo.InvariantCulture);
                 // bool.Parse takes only True or False, ignoring case and surrounding white space.
                 bool bEnabled = bool.Parse(strFields[3]);
 
