@@ -538,6 +538,12 @@ namespace DataStorageLocks
                 openAdminLockDB(false);
                 AdminLockRecord rec = new AdminLockRecord(lockPath, adminLockLevel, adminLockOption, DateTime.Now, LockStatus.Locked);
                 bool bUpdated = AdminLockDb.updateRecord(rec);               
+                if (!bUpdated)
+                {
+                    // The record was removed, e.g. by another admin's unlock, after the last wait
+                    // check.
+                    throw new DataStorageAdminWasNotLockedException(adminLockLevel, lockPath, "");
+                }
             }
             finally
             {
