@@ -126,7 +126,9 @@ namespace DataStorageLocks.LockDatabases
                 string LockFolder = Path.GetDirectoryName(strPath);
                 Directory.CreateDirectory(LockFolder);
 
-                using (StreamWriter sw = new StreamWriter(strPath, append: false))
+                // Without bOverwrite, a file another process created since the check above is
+                // opened, not emptied.
+                using (StreamWriter sw = new StreamWriter(new FileStream(strPath, bOverwrite ? FileMode.Create : FileMode.OpenOrCreate)))
                 {
                     sw.Close();
                 }
