@@ -438,8 +438,8 @@ namespace DataStorageLocks.LockDatabases
 
                 string strLockPath = strFields[0];
                 AdminLockOptions enLockOption = (AdminLockOptions)Enum.Parse(typeof(AdminLockOptions), strFields[1]);
-                // The timestamp is written in the round-trip format and read under the invariant
-                // culture, so admins under any regional settings read the same time.
+                // The timestamp is written and read under the invariant culture, so admins under
+                // any regional settings read the same time.
                 DateTime oTimeStamp = DateTime.Parse(strFields[2], CultureInfo.InvariantCulture);
                 LockStatus enStatus = (LockStatus)Enum.Parse(typeof(LockStatus), strFields[3]);
 
@@ -468,7 +468,7 @@ namespace DataStorageLocks.LockDatabases
             sb.AppendFormat("{0}|{1}|{2}|{3}",
                 getStorageStringFromLockPathAndLevel(rec.LockPath, rec.LockLevel),
                 Enum.GetName(typeof(AdminLockOptions), rec.LockOption),
-                rec.TimeStamp.ToString("o", CultureInfo.InvariantCulture),
+                rec.TimeStamp.ToString(CultureInfo.InvariantCulture),
                 Enum.GetName(typeof(LockStatus), rec.Status));
 
             return sb.ToString(0, sb.Length);

@@ -21,14 +21,14 @@ namespace DataStorageLocks.LockDatabases {
 
         /// <summary>
         /// Prints user, flag names, timestamp and upgrade state separated by pipes; the timestamp
-        /// is in the round-trip format, the same under every culture, and an option with no flags
-        /// leaves an empty field.
+        /// is in the invariant culture's format, the same under every culture, and an option with
+        /// no flags leaves an empty field.
         /// </summary>
         public override string ToString() {
             return string.Format("{0}|{1}|{2}|{3}",
                                             UserName.asString(),
                                             LockUtilities.LockOptionToString(Option),
-                                            TimeStamp.ToString("o", CultureInfo.InvariantCulture),
+                                            TimeStamp.ToString(CultureInfo.InvariantCulture),
                                             IsUpgrading.ToString()
                 );
         }
