@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security;
@@ -125,7 +126,9 @@ namespace DataStorageLocks.LockDatabases
                 string LockFolder = Path.GetDirectoryName(strPath);
                 Directory.CreateDirectory(LockFolder);
 
-                using (StreamWriter sw = new StreamWriter(strPath, append: false))
+                // Without bOverwrite, a file another process created since the check above is
+                // opened, not emptied.
+                using (StreamWriter sw = new StreamWriter(new FileStream(strPath, bOverwrite ? FileMode.Create : FileMode.OpenOrCreate)))
                 {
                     sw.Close();
                 }
@@ -435,10 +438,9 @@ namespace DataStorageLocks.LockDatabases
 
                 string strLockPath = strFields[0];
                 AdminLockOptions enLockOption = (AdminLockOptions)Enum.Parse(typeof(AdminLockOptions), strFields[1]);
-                // The timestamp is written with DateTime.ToString() and read with DateTime.Parse,
-                // both under the current culture, so the file must be read with the culture
-                // settings it was written under.
-                DateTime oTimeStamp = DateTime.Parse(strFields[2]);
+                // The timestamp is written and read under the invariant culture, so admins under
+                // any regional settings read the same time.
+                DateTime oTimeStamp = DateTime.Parse(strFields[2], CultureInfo.InvariantCulture);
                 LockStatus enStatus = (LockStatus)Enum.Parse(typeof(LockStatus), strFields[3]);
 
                 // Strips the level marker from the path; a server record ends up with an empty
@@ -466,7 +468,7 @@ namespace DataStorageLocks.LockDatabases
             sb.AppendFormat("{0}|{1}|{2}|{3}",
                 getStorageStringFromLockPathAndLevel(rec.LockPath, rec.LockLevel),
                 Enum.GetName(typeof(AdminLockOptions), rec.LockOption),
-                rec.TimeStamp.ToString(),
+                rec.TimeStamp.ToString(CultureInfo.InvariantCulture),
                 Enum.GetName(typeof(LockStatus), rec.Status));
 
             return sb.ToString(0, sb.Length);
