@@ -331,7 +331,7 @@ namespace DataStorage.Permissions
             try
             {
                 parentDir = Path.GetDirectoryName(strFileNameWithPath);
-                if (!Directory.Exists(parentDir))
+                if (!string.IsNullOrEmpty(parentDir) && !Directory.Exists(parentDir))
                 {
                     Directory.CreateDirectory(parentDir);
                 }

@@ -163,11 +163,11 @@ namespace DataStorage.Permissions
 				//
 				try
 				{
-					// GetDirectoryName gives null for a root path, and Directory.Exists(null)
-					// returns false, so CreateDirectory then throws and is reported as create
-					// failure.
+					// GetDirectoryName gives an empty string for a bare file name and null for a
+					// root path: there is no folder to create, and the file goes in the current
+					// folder (a root path then fails in createEmptyPermissionSource).
 					string parentFolderPath = Path.GetDirectoryName(mFilePath);
-					if (!Directory.Exists(parentFolderPath))
+					if (!string.IsNullOrEmpty(parentFolderPath) && !Directory.Exists(parentFolderPath))
 					{
 						Directory.CreateDirectory(parentFolderPath);
 					}

@@ -153,6 +153,25 @@ namespace Security.Tests.Part004
         }
 
         [Fact]
+        public void AStoreAndAnExportNamedWithoutAFolderAreMadeInTheCurrentFolder()
+        {
+            OnBothMedia(() =>
+            {
+                string model = TestStorage.NewModel(), current = Environment.CurrentDirectory;
+                var source = (IElementPermissionSource)PermissionSourceUtility.createPermissionSource(PermissionType.Element);
+                Environment.CurrentDirectory = DataStorageUtils.getModelStoragePathUsingModelPath(model);
+                try
+                {
+                    source.openPermissionSource("store", SourceOption.CreateNew, false);
+                    source.writeAllRecords(new[] { Element(1, 3, 7) });
+                    Assert.True(source.writeAllRecordsToFile("export.dat"));
+                    Assert.True(File.Exists("store") && File.Exists("export.dat"));
+                }
+                finally { source.closePermissionSource(); Environment.CurrentDirectory = current; }
+            });
+        }
+
+        [Fact]
         public void CleanupFreesElementsAndEmptiesTheOtherStores()
         {
             string model = TestStorage.NewModel();
