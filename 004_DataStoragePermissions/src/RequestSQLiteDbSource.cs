@@ -424,7 +424,11 @@ namespace DataStorage.Permissions
                         }
 
                         // Columns 3 and 4 form the element id, which is added to whichever request
-                        // is current.
+                        // is current. A request with no elements comes as one row with both null.
+                        if (reader.IsDBNull(3))
+                        {
+                            continue;
+                        }
                         OriginalElementId originalId = new OriginalElementId(reader.GetInt32(3));
                         GUIDValue elementGuid = new GUIDValue(reader.GetGuid(4));
                         InvariantElementId elementId = new InvariantElementId(elementGuid, originalId);

@@ -106,6 +106,7 @@ namespace Security.Tests.Part004
             {
                 string model = TestStorage.NewModel();
                 var requests = new List<ElementPermissionRequest> { Request(Guid.NewGuid()), Request(Guid.NewGuid()) };
+                requests.Add(new ElementPermissionRequest(new PermissionRequestId(new GUIDValue(Guid.NewGuid())), new UserId(2), new TimeStamp(100UL), new InvariantElementIdSet()));
                 With<IRequestPermissionSource>(model, PermissionType.Request, SourceOption.CreateNew, false, s => s.writeAll(requests));
                 With<IRequestPermissionSource>(model, PermissionType.Request, SourceOption.Open, false, s =>
                     Assert.Throws<ArgumentException>(() => s.writeAll(new List<ElementPermissionRequest> { Request(Guid.Empty), Request(Guid.Empty) })));
