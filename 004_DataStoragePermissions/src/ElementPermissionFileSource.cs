@@ -210,17 +210,17 @@ namespace DataStorage.Permissions
             var binaryReader = new System.IO.BinaryReader(mFileStream, sPermissionFileEncoding);
             InvariantElementId toReadId = new InvariantElementId();
             ElementPermissionInfo permInfo = new ElementPermissionInfo();
-            toReadId.deserialize(binaryReader);
-            permInfo.deserialize(binaryReader);
-            PermissionRecord rd = new PermissionRecord(toReadId, permInfo);
-            // The first record has to equal the header record exactly, or the file is rejected
-            // before any record is read.
-            if (!rd.Equals(standardHeaderPermRd))
-            {
-                throw new PermissionSourceCorruptionException(mFilePath, "bad header magic");
-            }
             try
             {
+                toReadId.deserialize(binaryReader);
+                permInfo.deserialize(binaryReader);
+                PermissionRecord rd = new PermissionRecord(toReadId, permInfo);
+                // The first record has to equal the header record exactly, or the file is
+                // rejected before any record is read.
+                if (!rd.Equals(standardHeaderPermRd))
+                {
+                    throw new PermissionSourceCorruptionException(mFilePath, "bad header magic");
+                }
                 while (true)
                 {
                     toReadId = new InvariantElementId();
