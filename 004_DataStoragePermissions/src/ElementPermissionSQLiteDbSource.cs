@@ -873,9 +873,8 @@ namespace DataStorage.Permissions
                 reader.Read();
                 PermissionRecord permRecord = readOneRecord(reader);
 
-                // NextResult moves to a further result set, not a further row, so a second
-                // matching row for the same element is not detected here.
-                if (reader.NextResult())
+                // A second matching row for the same element means the table is corrupt.
+                if (reader.Read())
                 {
                     throw new PermissionSourceCorruptionException(mDbConnection.DataSource);
                 }

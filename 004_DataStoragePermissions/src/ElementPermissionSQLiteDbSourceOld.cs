@@ -620,7 +620,7 @@ namespace DataStorage.Permissions
 
                 // read the next to ensure no record with the same PermissionElementId exists
                 // as the same PermissionElementId is not allowed to appear more than once
-                if (dataReader.NextResult())
+                if (dataReader.Read())
                     throw new PermissionSourceCorruptionException(mDbConnection.DataSource);
 
                 return ret;

@@ -275,8 +275,8 @@ namespace DataStorage.Permissions
                 reader.Read();
                 PermissionRecord toRetRecord = readOneRecord(reader);
 
-                // NextResult moves to a further result set, not to another row of this one.
-                if(reader.NextResult())
+                // A second row for the same workset means the table is corrupt.
+                if(reader.Read())
                 {
                     throw new PermissionSourceCorruptionException(
                         mDbConnection.DataSource);
