@@ -327,9 +327,9 @@ namespace DataStorage.Permissions.Utility
                     base.Write(buffer, 0, readData);
                 }
 
-                // When the recorded position is 0 or -1, the stream is left at the end of the
+                // When the recorded position is -1, the stream is left at the end of the
                 // restored content.
-                if (mOriginalPosition > 0)
+                if (mOriginalPosition >= 0)
                 {
                     // restore the position to the original one
                     base.Position = mOriginalPosition;
