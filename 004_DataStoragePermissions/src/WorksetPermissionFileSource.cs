@@ -102,11 +102,12 @@ namespace DataStorage.Permissions
             {
                 if (!(rd.PermElementId is WorksetElementId) || !(rd.PermInfo is WorksetPermissionInfo))
                 {
+                    mRdMap = null;
                     throw new ArgumentException("PermElementId is not a WorksetElementId or PermInfo is not a WorksetPermissionInfo");
                 }
                 // Records whose user is no-one are skipped without error, and any existing entry
-                // for that workset is left as it was. Type errors found partway through leave
-                // earlier records in the map but not written to the file.
+                // for that workset is left as it was. A type error found partway through drops
+                // the map, so the next call reads the file again.
                 if (!rd.PermInfo.UserId.isNoOne())
                 {
                     var wId = rd.PermElementId.Clone() as WorksetElementId;
