@@ -565,6 +565,10 @@ namespace DataStorage.Permissions
                 // renames the SQL column and breaks existing database files.
                 sColNames[(int)cur] = System.Enum.GetName(typeof(Columns), cur);
             }
+            // GetName may answer FirstCol or LastCol for the values they share, so ID and Status
+            // are named here.
+            sColNames[(int)Columns.ID] = nameof(Columns.ID);
+            sColNames[(int)Columns.Status] = nameof(Columns.Status);
 
             sCreateTableCmdText =
                     string.Format("CREATE TABLE IF NOT EXISTS {0} " +

@@ -70,6 +70,10 @@ namespace DataStorage.Permissions
             {
                 sColNames[(int)field] = Enum.GetName(typeof(Columns), field);
             }
+            // GetName may answer FirstCol or LastCol for the values they share, so ID and UserId
+            // are named here.
+            sColNames[(int)Columns.ID] = nameof(Columns.ID);
+            sColNames[(int)Columns.UserId] = nameof(Columns.UserId);
 
             //id is auto increament
             sCreateTableCmdText = string.Format("CREATE TABLE IF NOT EXISTS {0} ({1} INTEGER PRIMARY KEY AUTOINCREMENT, {2} GUID,{3} INTEGER)",
