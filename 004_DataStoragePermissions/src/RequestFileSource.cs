@@ -84,8 +84,8 @@ namespace DataStorage.Permissions
             {
                 return false;
             }
-            // The caller's object is stored without cloning, unlike in writeAll.
-            mMapReqList.Add(toWriteOneEPermReq);
+            // A clone is stored, as in writeAll.
+            mMapReqList.Add(toWriteOneEPermReq.Clone() as ElementPermissionRequest);
             try
             {
                 mFileStream.beginAtomWrite();
