@@ -331,7 +331,7 @@ namespace DataStorage.Permissions
             try
             {
                 parentDir = Path.GetDirectoryName(strFileNameWithPath);
-                if (!Directory.Exists(parentDir))
+                if (!string.IsNullOrEmpty(parentDir) && !Directory.Exists(parentDir))
                 {
                     Directory.CreateDirectory(parentDir);
                 }
@@ -565,6 +565,10 @@ namespace DataStorage.Permissions
                 // renames the SQL column and breaks existing database files.
                 sColNames[(int)cur] = System.Enum.GetName(typeof(Columns), cur);
             }
+            // GetName may answer FirstCol or LastCol for the values they share, so ID and Status
+            // are named here.
+            sColNames[(int)Columns.ID] = nameof(Columns.ID);
+            sColNames[(int)Columns.Status] = nameof(Columns.Status);
 
             sCreateTableCmdText =
                     string.Format("CREATE TABLE IF NOT EXISTS {0} " +
@@ -873,9 +877,8 @@ namespace DataStorage.Permissions
                 reader.Read();
                 PermissionRecord permRecord = readOneRecord(reader);
 
-                // NextResult moves to a further result set, not a further row, so a second
-                // matching row for the same element is not detected here.
-                if (reader.NextResult())
+                // A second matching row for the same element means the table is corrupt.
+                if (reader.Read())
                 {
                     throw new PermissionSourceCorruptionException(mDbConnection.DataSource);
                 }

@@ -109,6 +109,7 @@ namespace Security.Tests.Part004
             {
                 string model = TestStorage.NewModel();
                 var requests = new List<ElementPermissionRequest> { Request(Guid.NewGuid()), Request(Guid.NewGuid()) };
+                requests.Add(new ElementPermissionRequest(new PermissionRequestId(new GUIDValue(Guid.NewGuid())), new UserId(2), new TimeStamp(100UL), new InvariantElementIdSet()));
                 With<IRequestPermissionSource>(model, PermissionType.Request, SourceOption.CreateNew, false, s => s.writeAll(requests));
                 With<IRequestPermissionSource>(model, PermissionType.Request, SourceOption.Open, false, s =>
                     Assert.Throws<ArgumentException>(() => s.writeAll(new List<ElementPermissionRequest> { Request(Guid.Empty), Request(Guid.Empty) })));
@@ -163,6 +164,25 @@ namespace Security.Tests.Part004
                 Assert.Throws<PermissionSourceNotFoundException>(() => source.openPermissionSource(PathOf(model, PermissionType.Element), SourceOption.Open, true));
                 Assert.False(source.IsOpened);
                 Assert.Throws<PermissionSourceNotFoundException>(() => new BinaryPermissionFileSource().openPermissionSource(PathOf(model, PermissionType.User), SourceOption.Open, true));
+            });
+        }
+
+        [Fact]
+        public void AStoreAndAnExportNamedWithoutAFolderAreMadeInTheCurrentFolder()
+        {
+            OnBothMedia(() =>
+            {
+                string model = TestStorage.NewModel(), current = Environment.CurrentDirectory;
+                var source = (IElementPermissionSource)PermissionSourceUtility.createPermissionSource(PermissionType.Element);
+                Environment.CurrentDirectory = DataStorageUtils.getModelStoragePathUsingModelPath(model);
+                try
+                {
+                    source.openPermissionSource("store", SourceOption.CreateNew, false);
+                    source.writeAllRecords(new[] { Element(1, 3, 7) });
+                    Assert.True(source.writeAllRecordsToFile("export.dat"));
+                    Assert.True(File.Exists("store") && File.Exists("export.dat"));
+                }
+                finally { source.closePermissionSource(); Environment.CurrentDirectory = current; }
             });
         }
 
