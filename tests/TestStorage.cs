@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using DataStorage.Permissions;
 using DataStorageDataContract;
@@ -12,7 +13,7 @@ namespace Security.Tests
 {
     /// <summary>
     /// Test helpers: the storage root the tests' App.config names, a fresh model in it, an element
-    /// record, and the server's mode switches set for one test.
+    /// record, and the server's mode switches or the regional settings set for one test.
     /// </summary>
     public static class TestStorage
     {
@@ -51,6 +52,16 @@ namespace Security.Tests
         {
             string old = save(name, value);
             return new Restore(() => save(name, old));
+        }
+
+        /// <summary>
+        /// Sets the current regional settings; Dispose puts the old ones back.
+        /// </summary>
+        public static IDisposable Culture(string name)
+        {
+            CultureInfo old = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            return new Restore(() => CultureInfo.CurrentCulture = old);
         }
 
         private static string save(string name, string value)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -156,20 +155,12 @@ namespace Security.Tests.Part003
         [Fact]
         public void AdminsUnderDifferentRegionalSettingsReadOneAnothersLocks()
         {
-            CultureInfo own = CultureInfo.CurrentCulture;
-            try
+            using (var admin = new AdminLock())
             {
-                using (var admin = new AdminLock())
-                {
-                    CultureInfo.CurrentCulture = new CultureInfo("ko-KR");
+                using (TestStorage.Culture("ko-KR"))
                     admin.lockServer(AdminLockOptions.LockRead);
-                    CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                using (TestStorage.Culture("en-US"))
                     Assert.InRange(admin.checkLockState(AdminLockLevels.ServerLock, "", null, null).TimeStamp, DateTime.Now.AddMinutes(-1), DateTime.Now);
-                }
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = own;
             }
         }
     }

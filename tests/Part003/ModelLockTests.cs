@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using DataStorageLocks;
 using DataStorageLocks.Exceptions;
@@ -99,22 +98,14 @@ namespace Security.Tests.Part003
         {
             string model = TestStorage.NewModel();
             var alice = TestStorage.Token(model, "alice");
-            CultureInfo own = CultureInfo.CurrentCulture;
-            try
+            using (var locks = new ModelLock())
             {
-                using (var locks = new ModelLock())
-                {
-                    locks.Create(alice, Data);
-                    CultureInfo.CurrentCulture = new CultureInfo("ko-KR");
+                locks.Create(alice, Data);
+                using (TestStorage.Culture("ko-KR"))
                     locks.Lock(alice, Data, Read | Shared);
-                    CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                using (TestStorage.Culture("en-US"))
                     locks.Lock(TestStorage.Token(model, "bob"), Data, Read | Shared);
-                    Assert.True(locks.IsLocked(alice, Data));
-                }
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = own;
+                Assert.True(locks.IsLocked(alice, Data));
             }
         }
     }
