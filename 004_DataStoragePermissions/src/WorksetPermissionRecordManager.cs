@@ -19,13 +19,13 @@ namespace DataStorage.Permissions
 			mUnreadIds = new Utility.SortedSet<WorksetElementId>();
 			mPermissionRecordDictionary = new SortedDictionary<WorksetElementId, PermissionRecord>();
 
-			List<PermissionRecord> WorksetPermissionRecords = new List<PermissionRecord>(initalWorksetIds.Count);
+			List<PermissionRecord> worksetPermissionRecords = new List<PermissionRecord>(initalWorksetIds.Count);
 
 			// Load record candidates
-			permSource.readRecords(initalWorksetIds, WorksetPermissionRecords, mUnreadIds);
+			permSource.readRecords(initalWorksetIds, worksetPermissionRecords, mUnreadIds);
 
 			// Build local hash
-			foreach (PermissionRecord worksetRecord in WorksetPermissionRecords)
+			foreach (PermissionRecord worksetRecord in worksetPermissionRecords)
 			{
 				// Add throws if the source returns the same workset id twice.
 				mPermissionRecordDictionary.Add(((worksetRecord.PermElementId) as WorksetElementId), worksetRecord);
