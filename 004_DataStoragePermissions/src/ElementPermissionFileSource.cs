@@ -89,7 +89,7 @@ namespace DataStorage.Permissions
                 {
                     checkedOutElements.Add(new PermissionRecord(eId, pInfo));
                 }
-                else if ((pInfo as ElementPermissionInfo) is ElementPermissionInfo)
+                else if (pInfo is ElementPermissionInfo)
                 {
                     // Free records count as updated only when granted after the last common
                     // episode; older free records are left out of every list.

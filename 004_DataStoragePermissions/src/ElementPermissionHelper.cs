@@ -65,7 +65,7 @@ namespace DataStorage.Permissions
 				foreach (KingElementSnapshot snapshot in snapshots)
 				{
 					elementIds.Add(snapshot.KingElementId);
-					worksetDict[snapshot.WorksetId] = (byte)0;
+					worksetDict[snapshot.WorksetId] = 0;
 				}
 
 				// Element records are read in one batch here; ids the source does not return

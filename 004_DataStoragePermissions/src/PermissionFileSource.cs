@@ -101,7 +101,7 @@ namespace DataStorage.Permissions
 				}
 				// Only an empty file counts as empty; a file holding only a header is not empty
 				// here.
-				return mFileStream.Length == (long)0;
+				return mFileStream.Length == 0;
 			}
 		}//end IsEmpty
 

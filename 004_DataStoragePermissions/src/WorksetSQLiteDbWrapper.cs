@@ -247,7 +247,6 @@ namespace DataStorage.Permissions
 
         public bool containRecord(WorksetElementId id)
         {
-            bool toRet;
             if (mContainCmd == null)
             {
                 initContainCommand();
@@ -255,10 +254,8 @@ namespace DataStorage.Permissions
 
             using(SQLiteDataReader reader = executeQueryCommand(id, mContainCmd))
             {
-                toRet = (reader != null) && reader.HasRows;
+                return (reader != null) && reader.HasRows;
             }
-
-            return toRet;
         }
 
         public PermissionRecord readRecord(WorksetElementId id)

@@ -124,7 +124,7 @@ namespace DataStorage.Permissions.Utility
                 base.Flush();
                 throw new IOException();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 restoreFromBackup();
                 throw;
@@ -358,7 +358,7 @@ namespace DataStorage.Permissions.Utility
         {
             // Returns this same object. Calls made through it still reach the overrides because
             // they are virtual.
-            get { return (FileStream)this; }
+            get { return this; }
         }
 
         /// <summary>
@@ -570,7 +570,7 @@ namespace DataStorage.Permissions.Utility
         /// <param name="permSourcePath"> Permission file path </param>
         private static void cleanupUserNames(string permSourcePath)
         {
-            IPermissionSource userPermissionSource = createPermissionSource(PermissionType.User) as IPermissionSource;
+            IPermissionSource userPermissionSource = createPermissionSource(PermissionType.User);
 
             try
             {
@@ -588,7 +588,7 @@ namespace DataStorage.Permissions.Utility
         /// <param name="permSourcePath"> Request file path </param>
         private static void cleanupRequests(string permSourcePath)
         {
-            IPermissionSource requestPermissionSource = createPermissionSource(PermissionType.Request) as IPermissionSource;
+            IPermissionSource requestPermissionSource = createPermissionSource(PermissionType.Request);
 
             try
             {
