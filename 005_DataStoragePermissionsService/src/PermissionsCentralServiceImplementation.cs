@@ -365,7 +365,7 @@ namespace DataStorage.Permissions.Service
                 readElementPermissionRecords( sessionToken, toReadElemIds, out readPermRecords, out unreadIds);
 
             readPermRecordsData = CompressionUtil.compressElementPermissionRecordCollection( readPermRecords);
-            unreadIdsData = CompressionUtil.compressInvalidElementIdCollection( unreadIds);
+            unreadIdsData = CompressionUtil.compressInvariantElementIdCollection( unreadIds);
 
             return numReadRecords;
         }
@@ -1247,7 +1247,7 @@ namespace DataStorage.Permissions.Service
             updatedElementsData =
                 CompressionUtil.compressElementPermissionRecordCollection( updatedElements);
             deletedElementsData =
-                CompressionUtil.compressInvalidElementIdCollection( deletedElements);
+                CompressionUtil.compressInvariantElementIdCollection( deletedElements);
 
             return bSuccess;
         }

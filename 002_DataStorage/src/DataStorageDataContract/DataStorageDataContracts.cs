@@ -351,12 +351,12 @@ namespace DataStorage.Permissions
         /// An empty collection still produces a valid gzip stream with no payload. That stream
         /// decompresses to an empty collection with a true result, not to null.
         /// </summary>
-        public static byte[] compressInvalidElementIdCollection(ICollection<InvariantElementId> invariantElementIds)
+        public static byte[] compressInvariantElementIdCollection(ICollection<InvariantElementId> invariantElementIds)
         {
             if (null == invariantElementIds)
                 return null;
 
-            byte[] compressedInvalidElemIdCollection = null;
+            byte[] compressedInvariantElemIdCollection = null;
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 using (GZipStream compressionStream = new GZipStream(memoryStream, CompressionMode.Compress))
@@ -366,10 +366,10 @@ namespace DataStorage.Permissions
                         elemId.serialize(writer);
 
                     writer.Close();
-                    compressedInvalidElemIdCollection = memoryStream.ToArray();
+                    compressedInvariantElemIdCollection = memoryStream.ToArray();
                 }
             }
-            return compressedInvalidElemIdCollection;
+            return compressedInvariantElemIdCollection;
         }
 
         public static byte[] compressWorksetElementIdCollection(ICollection<WorksetElementId> worksetElementIds)
@@ -514,7 +514,7 @@ namespace DataStorage.Permissions
             compressedPermsUpdates.UpdatedElementPermissionRecordsData = compressElementPermissionRecordCollection(permsUpdates.UpdatedElementPermissionRecords);
 
             // Process the non-existent element ids.
-            compressedPermsUpdates.NonexistentElementIdsData = compressInvalidElementIdCollection(permsUpdates.NonexistentElementIds);
+            compressedPermsUpdates.NonexistentElementIdsData = compressInvariantElementIdCollection(permsUpdates.NonexistentElementIds);
 
             // Process the updated workset permissions.
             compressedPermsUpdates.UpdatedWorksetPermissionRecordsData = compressWorksetPermissionRecordCollection(permsUpdates.UpdatedWorksetPermissionRecords);
