@@ -14,7 +14,7 @@ namespace DataStorage.Permissions
     /// <summary>
     /// Converts ticks to seconds, since one tick is 100 ns and 10,000,000 ticks make 1 s.
     /// </summary>
-    public const ulong DivisorOfTicks2Seconds = 10000000UL;
+    public const ulong DivisorOfTicks2Seconds = TimeSpan.TicksPerSecond;
     /// <summary>
     /// Start date of Unix time.
     /// </summary>
@@ -50,9 +50,7 @@ namespace DataStorage.Permissions
     /// </summary>
     public void assign(DateTime dt)
     {
-      var dtb = dt.ToUniversalTime();
-      var td = dtb.Subtract(sUTCStartDate);
-      long ticks = td.Ticks;
+      long ticks = dt.ToUniversalTime().Subtract(sUTCStartDate).Ticks;
       // Dates at or before the epoch clamp to 0, which also keeps the negative tick count from
       // being cast to ulong.
       if (ticks <= 0)
@@ -84,8 +82,7 @@ namespace DataStorage.Permissions
 
       // Casting to long and multiplying by TicksPerSecond overflows for very large second counts.
       TimeSpan ts = new TimeSpan((long)mNumSeconds * TimeSpan.TicksPerSecond);
-      DateTime dt = sUTCStartDate.Add(ts);
-      return dt;
+      return sUTCStartDate.Add(ts);
     }
 
     public override string ToString()
@@ -165,8 +162,7 @@ namespace DataStorage.Permissions
     {
       // The hash uses only the low 32 bits, so values that differ by a multiple of 2^32 seconds
       // collide.
-      UInt32 low32 = (UInt32)(this.mNumSeconds);
-      return (int)(low32);
+      return (int)(UInt32)mNumSeconds;
     }
     #endregion
   }
