@@ -28,7 +28,7 @@ namespace DataStorage.Permissions
       {
         throw new ArgumentNullException("name");
       }
-      if (name.Length > 255)
+      if (name.Length > byte.MaxValue)
       {
         throw new ArgumentException("name length exceeds 255");
       }
