@@ -7,7 +7,7 @@ using System.Runtime.Serialization;
 namespace DataStorage.Permissions
 {
   /// <summary>
-  /// The UserTable is bijective idToNameList in memory relationship between UserIds <-> UserNames
+  /// The UserTable is a bijective in memory relationship between UserIds <-> UserNames
   /// </summary>
   [DataContract]
   public class UserTable : ISerializableData
