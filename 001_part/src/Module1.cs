@@ -236,18 +236,16 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setSessionInvariants(AString* strCacheDir, AString* strServerURL, int nCultureId)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
         // Native strings are copied into managed strings before the call; the dashboard reports
         // success as a return code of 0.
-        return cEAResultsCtrl.SetSessionInvariants(new string(AStringChars(strCacheDir)), new string(AStringChars(strServerURL)), nCultureId) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetSessionInvariants(new string(AStringChars(strCacheDir)), new string(AStringChars(strServerURL)), nCultureId) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setUserIdentity(AString* strUserId, AString* strAccessToken, AString* strPassword, AString* strConsumerSecret)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
         // All four identity values are passed as they are; success is a return code of 0.
-        return cEAResultsCtrl.SetUserIdentity(new string(AStringChars(strUserId)), new string(AStringChars(strAccessToken)), new string(AStringChars(strPassword)), new string(AStringChars(strConsumerSecret))) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetUserIdentity(new string(AStringChars(strUserId)), new string(AStringChars(strAccessToken)), new string(AStringChars(strPassword)), new string(AStringChars(strConsumerSecret))) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -269,52 +267,45 @@ internal unsafe partial class Module1
     internal static unsafe bool setPIWeatherStation(AString* weatherStation)
     {
         string weatherStation2 = new string(AStringChars(weatherStation));
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIWeatherStation(weatherStation2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIWeatherStation(weatherStation2) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPILongitude(float longitude)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPILongitude(longitude) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPILongitude(longitude) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPILatitude(float latitude)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPILatitude(latitude) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPILatitude(latitude) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPIBuildingTypeId(int buildingTypeId)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingTypeId(buildingTypeId) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingTypeId(buildingTypeId) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIBuildingType(AString* buildingType)
     {
         string buildingType2 = new string(AStringChars(buildingType));
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingType(buildingType2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingType(buildingType2) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPIBuildingOperatingScheduleId(int buildingOperatingScheduleId)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingOperatingScheduleId(buildingOperatingScheduleId) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingOperatingScheduleId(buildingOperatingScheduleId) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIBuildingOperatingSchedule(AString* buildingOperatingSchedule)
     {
         string buildingOperatingSchedule2 = new string(AStringChars(buildingOperatingSchedule));
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingOperatingSchedule(buildingOperatingSchedule2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingOperatingSchedule(buildingOperatingSchedule2) == 0;
     }
 
     internal static void setPICultureInfoIdentifier(int cultureInfoIdentifier)
