@@ -251,23 +251,20 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool requestGBSAnaysisRun(AString* gbXMLFilePath)
     {
-        string gbXMLFilePath2 = new string(AStringChars(gbXMLFilePath));
         // Unlike the setters, a run request succeeds only on a positive result, so 0 and negative
         // values both mean failure.
-        return UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().RequestGBSAnalysisRun(gbXMLFilePath2) > 0;
+        return UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().RequestGBSAnalysisRun(new string(AStringChars(gbXMLFilePath))) > 0;
     }
 
     internal static unsafe void setPIRevitFileName(AString* revitFileName)
     {
-        string revitFileName2 = new string(AStringChars(revitFileName));
-        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIRevitFileName(revitFileName2);
+        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIRevitFileName(new string(AStringChars(revitFileName)));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIWeatherStation(AString* weatherStation)
     {
-        string weatherStation2 = new string(AStringChars(weatherStation));
-        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIWeatherStation(weatherStation2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIWeatherStation(new string(AStringChars(weatherStation))) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -291,8 +288,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIBuildingType(AString* buildingType)
     {
-        string buildingType2 = new string(AStringChars(buildingType));
-        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingType(buildingType2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingType(new string(AStringChars(buildingType))) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -304,8 +300,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIBuildingOperatingSchedule(AString* buildingOperatingSchedule)
     {
-        string buildingOperatingSchedule2 = new string(AStringChars(buildingOperatingSchedule));
-        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingOperatingSchedule(buildingOperatingSchedule2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingOperatingSchedule(new string(AStringChars(buildingOperatingSchedule))) == 0;
     }
 
     internal static void setPICultureInfoIdentifier(int cultureInfoIdentifier)
@@ -322,8 +317,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void setBAProjectAddress(AString* address)
     {
-        string address2 = new string(AStringChars(address));
-        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAProjectAddress(address2);
+        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAProjectAddress(new string(AStringChars(address)));
     }
 
     internal static void setBAFloorArea(double floorArea)
@@ -363,8 +357,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void setBAHVACSystem(AString* hvac)
     {
-        string hvac2 = new string(AStringChars(hvac));
-        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAHVACSystem(hvac2);
+        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAHVACSystem(new string(AStringChars(hvac)));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
