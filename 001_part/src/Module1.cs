@@ -393,8 +393,7 @@ internal unsafe partial class Module1
         if (msg == 135)
         {
             handled = true;
-            IntPtr result = new IntPtr(4);
-            return result;
+            return new IntPtr(4);
         }
 
         return IntPtr.Zero;
@@ -819,9 +818,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool num = true;
-        int result = 0;
-        if (AcquireLock() == num)
+        if (AcquireLock())
         {
             // 256 bytes hold 32 eight-byte function pointers (32 × 8 = 256), which matches the
             // list size stored below.
@@ -834,13 +831,12 @@ internal unsafe partial class Module1
             return 1;
         }
 
-        return result;
+        return 0;
     }
 
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        _ = true;
         // Returns 1 even when the lock is not obtained; the exit list is then left unallocated.
         if (AcquireLock())
         {
