@@ -446,7 +446,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void DeallocateNode(std.az* e, std.aj._Node* _Ptr, ulong __unnamed001)
     {
-        delete((void*)_Ptr);
+        delete(_Ptr);
     }
 
     internal static unsafe std.ah.const_iterator* PreviousIterator(std.ah.const_iterator* e)
@@ -460,9 +460,9 @@ internal unsafe partial class Module1
         // The equality check makes swapping a byte with itself a no-op.
         if (_Left != _Right)
         {
-            sbyte sbyte2 = *(sbyte*)((byte*)_Left + (nint)0);
-            *(sbyte*)((byte*)_Left + (nint)0) = *(sbyte*)((byte*)_Right + (nint)0);
-            *(sbyte*)((byte*)_Right + (nint)0) = sbyte2;
+            sbyte left = *_Left;
+            *_Left = *_Right;
+            *_Right = left;
         }
     }
 
