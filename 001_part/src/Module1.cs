@@ -587,9 +587,9 @@ internal unsafe partial class Module1
         {
             // The counter is decremented before the callbacks run, so only the last unloading
             // domain sees zero and runs the final process-wide teardown.
-            bool flag = Interlocked.Decrement(ref lg) == 0;
+            bool lastDomain = Interlocked.Decrement(ref lg) == 0;
             _app_exit_callback();
-            if (flag)
+            if (lastDomain)
             {
                 rr();
             }
@@ -632,8 +632,8 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void Initialize(b.LanguageSupport* e)
     {
-        bool flag = false;
-        // The constrained region makes the increment and the flag in the finally block run
+        bool counterRaised = false;
+        // The constrained region makes the increment and counterRaised in the finally block run
         // together without interruption, so cleanup is attempted only when the counter was really
         // raised.
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -645,7 +645,7 @@ internal unsafe partial class Module1
             finally
             {
                 Interlocked.Increment(ref lg);
-                flag = true;
+                counterRaised = true;
             }
 
             // Any failure from here on is caught below, where the counter is unwound and the
@@ -654,9 +654,9 @@ internal unsafe partial class Module1
         }
         catch (global::System.Exception innerException)
         {
-            // Without the flag, a failure before the increment would decrement a counter this call
-            // never raised.
-            if (flag)
+            // Without counterRaised, a failure before the increment would decrement a counter this
+            // call never raised.
+            if (counterRaised)
             {
                 CleanupAfterFailure(e, innerException);
             }
@@ -667,7 +667,7 @@ internal unsafe partial class Module1
         }
         catch
         {
-            if (flag)
+            if (counterRaised)
             {
                 CleanupAfterFailure(e, null);
             }
