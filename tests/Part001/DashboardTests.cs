@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using UIFrameworkInterop;
 using Xunit;
 
-// D1-D5: Module1's dashboard functions as the host calls them, on one UI thread.
+// Module1's dashboard functions as the host calls them, on one UI thread.
 public unsafe class DashboardTests
 {
     [DllImport("HostNative", CharSet = CharSet.Unicode)]
