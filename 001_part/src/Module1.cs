@@ -236,85 +236,71 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setSessionInvariants(AString* strCacheDir, AString* strServerURL, int nCultureId)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
         // Native strings are copied into managed strings before the call; the dashboard reports
         // success as a return code of 0.
-        return cEAResultsCtrl.SetSessionInvariants(new string(AStringChars(strCacheDir)), new string(AStringChars(strServerURL)), nCultureId) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetSessionInvariants(new string(AStringChars(strCacheDir)), new string(AStringChars(strServerURL)), nCultureId) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setUserIdentity(AString* strUserId, AString* strAccessToken, AString* strPassword, AString* strConsumerSecret)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
         // All four identity values are passed as they are; success is a return code of 0.
-        return cEAResultsCtrl.SetUserIdentity(new string(AStringChars(strUserId)), new string(AStringChars(strAccessToken)), new string(AStringChars(strPassword)), new string(AStringChars(strConsumerSecret))) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetUserIdentity(new string(AStringChars(strUserId)), new string(AStringChars(strAccessToken)), new string(AStringChars(strPassword)), new string(AStringChars(strConsumerSecret))) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool requestGBSAnaysisRun(AString* gbXMLFilePath)
     {
-        string gbXMLFilePath2 = new string(AStringChars(gbXMLFilePath));
         // Unlike the setters, a run request succeeds only on a positive result, so 0 and negative
         // values both mean failure.
-        return UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().RequestGBSAnalysisRun(gbXMLFilePath2) > 0;
+        return UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().RequestGBSAnalysisRun(new string(AStringChars(gbXMLFilePath))) > 0;
     }
 
     internal static unsafe void setPIRevitFileName(AString* revitFileName)
     {
-        string revitFileName2 = new string(AStringChars(revitFileName));
-        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIRevitFileName(revitFileName2);
+        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIRevitFileName(new string(AStringChars(revitFileName)));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIWeatherStation(AString* weatherStation)
     {
-        string weatherStation2 = new string(AStringChars(weatherStation));
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIWeatherStation(weatherStation2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIWeatherStation(new string(AStringChars(weatherStation))) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPILongitude(float longitude)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPILongitude(longitude) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPILongitude(longitude) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPILatitude(float latitude)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPILatitude(latitude) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPILatitude(latitude) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPIBuildingTypeId(int buildingTypeId)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingTypeId(buildingTypeId) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingTypeId(buildingTypeId) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIBuildingType(AString* buildingType)
     {
-        string buildingType2 = new string(AStringChars(buildingType));
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingType(buildingType2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingType(new string(AStringChars(buildingType))) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool setPIBuildingOperatingScheduleId(int buildingOperatingScheduleId)
     {
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingOperatingScheduleId(buildingOperatingScheduleId) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingOperatingScheduleId(buildingOperatingScheduleId) == 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool setPIBuildingOperatingSchedule(AString* buildingOperatingSchedule)
     {
-        string buildingOperatingSchedule2 = new string(AStringChars(buildingOperatingSchedule));
-        global::CEAResultsCtrlLibrary.CEAResultsCtrl cEAResultsCtrl = global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl();
-        return cEAResultsCtrl.SetPIBuildingOperatingSchedule(buildingOperatingSchedule2) == 0;
+        return global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetPIBuildingOperatingSchedule(new string(AStringChars(buildingOperatingSchedule))) == 0;
     }
 
     internal static void setPICultureInfoIdentifier(int cultureInfoIdentifier)
@@ -331,8 +317,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void setBAProjectAddress(AString* address)
     {
-        string address2 = new string(AStringChars(address));
-        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAProjectAddress(address2);
+        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAProjectAddress(new string(AStringChars(address)));
     }
 
     internal static void setBAFloorArea(double floorArea)
@@ -372,8 +357,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void setBAHVACSystem(AString* hvac)
     {
-        string hvac2 = new string(AStringChars(hvac));
-        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAHVACSystem(hvac2);
+        global::UIFrameworkInterop.CEADashboardForm.GetInstance().GetCEACtrl().SetBAHVACSystem(new string(AStringChars(hvac)));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -409,8 +393,7 @@ internal unsafe partial class Module1
         if (msg == 135)
         {
             handled = true;
-            IntPtr result = new IntPtr(4);
-            return result;
+            return new IntPtr(4);
         }
 
         return IntPtr.Zero;
@@ -463,7 +446,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void DeallocateNode(std.az* e, std.aj._Node* _Ptr, ulong __unnamed001)
     {
-        delete((void*)_Ptr);
+        delete(_Ptr);
     }
 
     internal static unsafe std.ah.const_iterator* PreviousIterator(std.ah.const_iterator* e)
@@ -477,9 +460,9 @@ internal unsafe partial class Module1
         // The equality check makes swapping a byte with itself a no-op.
         if (_Left != _Right)
         {
-            sbyte sbyte2 = *(sbyte*)((byte*)_Left + (nint)0);
-            *(sbyte*)((byte*)_Left + (nint)0) = *(sbyte*)((byte*)_Right + (nint)0);
-            *(sbyte*)((byte*)_Right + (nint)0) = sbyte2;
+            sbyte left = *_Left;
+            *_Left = *_Right;
+            *_Right = left;
         }
     }
 
@@ -604,9 +587,9 @@ internal unsafe partial class Module1
         {
             // The counter is decremented before the callbacks run, so only the last unloading
             // domain sees zero and runs the final process-wide teardown.
-            bool flag = Interlocked.Decrement(ref lg) == 0;
+            bool lastDomain = Interlocked.Decrement(ref lg) == 0;
             _app_exit_callback();
-            if (flag)
+            if (lastDomain)
             {
                 rr();
             }
@@ -649,8 +632,8 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void Initialize(b.LanguageSupport* e)
     {
-        bool flag = false;
-        // The constrained region makes the increment and the flag in the finally block run
+        bool counterRaised = false;
+        // The constrained region makes the increment and counterRaised in the finally block run
         // together without interruption, so cleanup is attempted only when the counter was really
         // raised.
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -662,7 +645,7 @@ internal unsafe partial class Module1
             finally
             {
                 Interlocked.Increment(ref lg);
-                flag = true;
+                counterRaised = true;
             }
 
             // Any failure from here on is caught below, where the counter is unwound and the
@@ -671,9 +654,9 @@ internal unsafe partial class Module1
         }
         catch (global::System.Exception innerException)
         {
-            // Without the flag, a failure before the increment would decrement a counter this call
-            // never raised.
-            if (flag)
+            // Without counterRaised, a failure before the increment would decrement a counter this
+            // call never raised.
+            if (counterRaised)
             {
                 CleanupAfterFailure(e, innerException);
             }
@@ -684,7 +667,7 @@ internal unsafe partial class Module1
         }
         catch
         {
-            if (flag)
+            if (counterRaised)
             {
                 CleanupAfterFailure(e, null);
             }
@@ -835,9 +818,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool num = true;
-        int result = 0;
-        if (AcquireLock() == num)
+        if (AcquireLock())
         {
             // 256 bytes hold 32 eight-byte function pointers (32 × 8 = 256), which matches the
             // list size stored below.
@@ -850,13 +831,12 @@ internal unsafe partial class Module1
             return 1;
         }
 
-        return result;
+        return 0;
     }
 
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        _ = true;
         // Returns 1 even when the lock is not obtained; the exit list is then left unallocated.
         if (AcquireLock())
         {
