@@ -265,11 +265,10 @@ namespace DataStorage.Permissions.Service
             uint lockReadOnlyTally = 0;
             uint lockExclusiveTally = 0;
             uint lockEmptyTally = 0;
-            uint permsLockOptions = 0;
 
             // The tally below depends on the current lock option. With LockNone the method returns
             // and lockTally stays 0.
-            ModelLockOption curPermissionsLockOption = (ModelLockOption)getLockOption();
+            ModelLockOption curPermissionsLockOption = getLockOption();
 
             // With nothing locked, we cannot check emptyness.
             if (curPermissionsLockOption == DataStorageLocks.ModelLockOption.LockNone)
@@ -337,8 +336,7 @@ namespace DataStorage.Permissions.Service
             // Each counter is masked to one byte, so a count above 255 keeps only its low 8 bits.
             // For example, 4 tested, 4 under read-or-write, 0 under write and 1 empty packs to
             // 0x04040001.
-            permsLockOptions |= ((0xFF000000u & (totalTest << 24)) | (0x00FF0000u & (lockReadOnlyTally << 16)) | (0x0000FF00u & (lockExclusiveTally << 8)) | (0x000000FFu & lockEmptyTally));
-            lockTally = permsLockOptions;
+            lockTally = ((0xFF000000u & (totalTest << 24)) | (0x00FF0000u & (lockReadOnlyTally << 16)) | (0x0000FF00u & (lockExclusiveTally << 8)) | (0x000000FFu & lockEmptyTally));
         }
 
         /// <summary>
