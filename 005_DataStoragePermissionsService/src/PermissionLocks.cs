@@ -262,8 +262,8 @@ namespace DataStorage.Permissions.Service
         {
             lockTally = 0;
             uint totalTest = 0;
-            uint lockReadOnlyTally = 0;
-            uint lockExclusiveTally = 0;
+            uint lockReadOrWriteTally = 0;
+            uint lockWriteTally = 0;
             uint lockEmptyTally = 0;
 
             // The tally below depends on the current lock option. With LockNone the method returns
@@ -287,14 +287,14 @@ namespace DataStorage.Permissions.Service
 
                 if (LockUtilities.IsModelLockForWrite((uint)curPermissionsLockOption))
                 {
-                    lockExclusiveTally++;
+                    lockWriteTally++;
                     fileOpenOption = SourceOption.Open;
                     allowGenerateDB = false;
                 }
 
                 if (LockUtilities.IsModelLockForReadOrWrite((uint)curPermissionsLockOption))
                 {
-                    lockReadOnlyTally++;
+                    lockReadOrWriteTally++;
                     fileOpenOption = SourceOption.Open;
                     allowGenerateDB = !LockUtilities.IsModelLockForWrite((uint)curPermissionsLockOption);
                 }
@@ -336,7 +336,7 @@ namespace DataStorage.Permissions.Service
             // Each counter is masked to one byte, so a count above 255 keeps only its low 8 bits.
             // For example, 4 tested, 4 under read-or-write, 0 under write and 1 empty packs to
             // 0x04040001.
-            lockTally = ((0xFF000000u & (totalTest << 24)) | (0x00FF0000u & (lockReadOnlyTally << 16)) | (0x0000FF00u & (lockExclusiveTally << 8)) | (0x000000FFu & lockEmptyTally));
+            lockTally = ((0xFF000000u & (totalTest << 24)) | (0x00FF0000u & (lockReadOrWriteTally << 16)) | (0x0000FF00u & (lockWriteTally << 8)) | (0x000000FFu & lockEmptyTally));
         }
 
         /// <summary>
