@@ -92,11 +92,10 @@ namespace DataStorage.Permissions.Service
             PermissionLocks permLocks = getPermissionLocks(sessionToken);
             DataStorageDataContract.LockStatus lockStatus = DataStorageDataContract.LockStatus.Unknown;
             lockStatus = permLocks.lockPermissions(bReadOnly, bAllowBecomeNonExclusive);
-            // Both exclusive and read-only acquisition count as success. Busy gets its own
+            // Locked, exclusive or read-only, counts as success. Busy gets its own
             // exception so that it maps to a busy fault; every other status maps to a generic lock
             // failure.
-            if ((lockStatus == DataStorageDataContract.LockStatus.Locked) ||
-                (lockStatus == DataStorageDataContract.LockStatus.Locked))
+            if (lockStatus == DataStorageDataContract.LockStatus.Locked)
                 return permLocks;
             if (lockStatus == DataStorageDataContract.LockStatus.Busy)
                 throw new DataStorageLocks.Exceptions.DataStorageModelLockBusyException(sessionToken.ModelPath,
@@ -139,7 +138,7 @@ namespace DataStorage.Permissions.Service
             // true allows the lock to become non-exclusive, unlike the checkout path, which passes
             // false.
             lockStatus = permLocks.lockPermissions(bReadOnly, true);
-            if ((lockStatus == LockStatus.Locked) || (lockStatus == LockStatus.Locked))
+            if (lockStatus == LockStatus.Locked)
             {
                 try
                 {
