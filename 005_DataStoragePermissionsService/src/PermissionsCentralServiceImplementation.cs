@@ -181,11 +181,9 @@ namespace DataStorage.Permissions.Service
         [SoapFaultExceptionHandling(Exception = typeof(DataStorageLocks.Exceptions.DataStorageAdminLockDBCorruptedException), Fault = typeof(DataStorage.Locks.AdminLockDBCorruptedFault))]
         public LockStatus unlockPermissions(ServiceModelSessionToken sessionToken)
         {
-            LockStatus lockStatus = LockStatus.Unknown;
-            uint lockTally = 0;
-            // The tally from the unlock is discarded. Only the status is returned to the client.
-            lockStatus = getPermissionLocks(sessionToken).unlockPermissions(out lockTally);
-            return lockStatus;
+            uint wasLockedFor = 0;
+            // wasLockedFor from the unlock is discarded. Only the status is returned to the client.
+            return getPermissionLocks(sessionToken).unlockPermissions(out wasLockedFor);
         }
 
         /// <summary>
@@ -1107,10 +1105,10 @@ namespace DataStorage.Permissions.Service
                 {
                     try
                     {
-                        uint lockTally;
+                        uint wasLockedFor;
                         // This unlock pairs with the acquirePermissionsLock call above. It runs
                         // whether checkout succeeded or threw.
-                        permLocks.unlockPermissions(out lockTally);
+                        permLocks.unlockPermissions(out wasLockedFor);
                         break;
                     }
                     catch (DataStorageLocks.Exceptions.DataStorageModelLockDBContentionException e)
