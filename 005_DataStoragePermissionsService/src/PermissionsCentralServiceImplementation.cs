@@ -312,7 +312,7 @@ namespace DataStorage.Permissions.Service
             out List<PermissionRecord> readPermRecords, out List<InvariantElementId> unreadIds)
         {
 
-            int recordsUpdated = 0;
+            int numReadRecords = 0;
 
             String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
             SourceOption sourceOption = SourceOption.Open;
@@ -331,14 +331,14 @@ namespace DataStorage.Permissions.Service
                 // For an empty source both out lists stay empty and the count is 0, even for ids
                 // that were requested.
                 if (!elementSource.IsEmpty)
-                    recordsUpdated = elementSource.readRecords(toReadElemIds, readPermRecords, unreadIds);
+                    numReadRecords = elementSource.readRecords(toReadElemIds, readPermRecords, unreadIds);
             }
             finally
             {
                 elementSource.closePermissionSource();
             }
 
-            return recordsUpdated;
+            return numReadRecords;
         }
 
         [SoapFaultExceptionHandling(Exception = typeof(DataStorage.Permissions.PermissionSourceCorruptionException), Fault = typeof(DataStorage.Permissions.PermissionSourceCorruptionFault))]
