@@ -92,11 +92,10 @@ namespace DataStorage.Permissions.Service
             PermissionLocks permLocks = getPermissionLocks(sessionToken);
             DataStorageDataContract.LockStatus lockStatus = DataStorageDataContract.LockStatus.Unknown;
             lockStatus = permLocks.lockPermissions(bReadOnly, bAllowBecomeNonExclusive);
-            // Both exclusive and read-only acquisition count as success. Busy gets its own
+            // Locked, exclusive or read-only, counts as success. Busy gets its own
             // exception so that it maps to a busy fault; every other status maps to a generic lock
             // failure.
-            if ((lockStatus == DataStorageDataContract.LockStatus.Locked) ||
-                (lockStatus == DataStorageDataContract.LockStatus.Locked))
+            if (lockStatus == DataStorageDataContract.LockStatus.Locked)
                 return permLocks;
             if (lockStatus == DataStorageDataContract.LockStatus.Busy)
                 throw new DataStorageLocks.Exceptions.DataStorageModelLockBusyException(sessionToken.ModelPath,
@@ -139,7 +138,7 @@ namespace DataStorage.Permissions.Service
             // true allows the lock to become non-exclusive, unlike the checkout path, which passes
             // false.
             lockStatus = permLocks.lockPermissions(bReadOnly, true);
-            if ((lockStatus == LockStatus.Locked) || (lockStatus == LockStatus.Locked))
+            if (lockStatus == LockStatus.Locked)
             {
                 try
                 {
@@ -182,11 +181,9 @@ namespace DataStorage.Permissions.Service
         [SoapFaultExceptionHandling(Exception = typeof(DataStorageLocks.Exceptions.DataStorageAdminLockDBCorruptedException), Fault = typeof(DataStorage.Locks.AdminLockDBCorruptedFault))]
         public LockStatus unlockPermissions(ServiceModelSessionToken sessionToken)
         {
-            LockStatus lockStatus = LockStatus.Unknown;
-            uint lockTally = 0;
-            // The tally from the unlock is discarded. Only the status is returned to the client.
-            lockStatus = getPermissionLocks(sessionToken).unlockPermissions(out lockTally);
-            return lockStatus;
+            uint wasLockedFor = 0;
+            // wasLockedFor from the unlock is discarded. Only the status is returned to the client.
+            return getPermissionLocks(sessionToken).unlockPermissions(out wasLockedFor);
         }
 
         /// <summary>
@@ -315,7 +312,7 @@ namespace DataStorage.Permissions.Service
             out List<PermissionRecord> readPermRecords, out List<InvariantElementId> unreadIds)
         {
 
-            int recordsUpdated = 0;
+            int numReadRecords = 0;
 
             String permissionPath = getPermissionPath(sessionToken, PermissionType.Element);
             SourceOption sourceOption = SourceOption.Open;
@@ -334,14 +331,14 @@ namespace DataStorage.Permissions.Service
                 // For an empty source both out lists stay empty and the count is 0, even for ids
                 // that were requested.
                 if (!elementSource.IsEmpty)
-                    recordsUpdated = elementSource.readRecords(toReadElemIds, readPermRecords, unreadIds);
+                    numReadRecords = elementSource.readRecords(toReadElemIds, readPermRecords, unreadIds);
             }
             finally
             {
                 elementSource.closePermissionSource();
             }
 
-            return recordsUpdated;
+            return numReadRecords;
         }
 
         [SoapFaultExceptionHandling(Exception = typeof(DataStorage.Permissions.PermissionSourceCorruptionException), Fault = typeof(DataStorage.Permissions.PermissionSourceCorruptionFault))]
@@ -1108,10 +1105,10 @@ namespace DataStorage.Permissions.Service
                 {
                     try
                     {
-                        uint lockTally;
+                        uint wasLockedFor;
                         // This unlock pairs with the acquirePermissionsLock call above. It runs
                         // whether checkout succeeded or threw.
-                        permLocks.unlockPermissions(out lockTally);
+                        permLocks.unlockPermissions(out wasLockedFor);
                         break;
                     }
                     catch (DataStorageLocks.Exceptions.DataStorageModelLockDBContentionException e)
