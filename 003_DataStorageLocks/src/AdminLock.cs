@@ -748,10 +748,10 @@ namespace DataStorageLocks
         {
             // Split the path into each part using Path.AltDirectorySeparatorChar.
             // Then, each part must not contain invalid file name chars using Path.GetInvalidFileNameChars().
-            string[] p = lockPath.Split(new char[]{ Path.AltDirectorySeparatorChar});
-            foreach (string pp in p)
+            string[] pathParts = lockPath.Split(new char[]{ Path.AltDirectorySeparatorChar});
+            foreach (string pathPart in pathParts)
             {
-                if (pp.IndexOfAny(Path.GetInvalidFileNameChars()) > -1)
+                if (pathPart.IndexOfAny(Path.GetInvalidFileNameChars()) > -1)
                 {
                     // The lockPath contains invalid chars.
                     throw new DataStorageAdminLockInvalidPathException(lockLevel, lockPath, "");
@@ -771,12 +771,12 @@ namespace DataStorageLocks
                     {
                         // Get the storage path using Relative path using DataStorage function, if it
                         // doesn't exist, exception.
-                        string f = DataStorageUtils.getFolderStoragePathUsingFolderPath(lockPath);
+                        string folderStoragePath = DataStorageUtils.getFolderStoragePathUsingFolderPath(lockPath);
                         // Receives the owning model's path from isModelSubFolder, for the message.
-                        string o = String.Empty;
+                        string owningModelPath = String.Empty;
                         // With bAllowNonExistentObject set, a missing folder skips the model and
                         // model-subfolder checks entirely.
-                        if (!Directory.Exists(f))
+                        if (!Directory.Exists(folderStoragePath))
                         {
                             if (!bAllowNonExistentObject)
                             {
@@ -787,15 +787,15 @@ namespace DataStorageLocks
                         else
                         {
                             // Check whether this is a 'model' folder
-                            if (DataStorageUtils.isModelFolder(f))
+                            if (DataStorageUtils.isModelFolder(folderStoragePath))
                             {
                                 throw new DataStorageAdminLockFolderIsModelException(lockLevel, lockPath, "Target is a model: " + lockPath);
                             }
 
                             // Check whether this is a sub-folder of model folder.
-                            if (DataStorageUtils.isModelSubFolder(f, out o))
+                            if (DataStorageUtils.isModelSubFolder(folderStoragePath, out owningModelPath))
                             {
-                                throw new DataStorageAdminLockFolderIsModelSubFolderException(lockLevel, lockPath, "Target is a sub-folder of model: " + o);
+                                throw new DataStorageAdminLockFolderIsModelSubFolderException(lockLevel, lockPath, "Target is a sub-folder of model: " + owningModelPath);
                             }
                         }
                     }
@@ -805,10 +805,10 @@ namespace DataStorageLocks
                     {
                         // Get the storage path using Relative path using DataStorage function, if it
                         // doesn't exist, exception.
-                        string m = DataStorageUtils.getModelStoragePathUsingModelPath(lockPath);
+                        string modelStoragePath = DataStorageUtils.getModelStoragePathUsingModelPath(lockPath);
                         // A model is stored as a directory, so its existence is checked with
                         // Directory.Exists too.
-                        if (!Directory.Exists(m))
+                        if (!Directory.Exists(modelStoragePath))
                         {
                             if (!bAllowNonExistentObject)
                             {
@@ -819,7 +819,7 @@ namespace DataStorageLocks
                         else
                         {
                             // Check whether this is a model or not
-                            if (!DataStorageUtils.isModelFolder(m))
+                            if (!DataStorageUtils.isModelFolder(modelStoragePath))
                             {
                                 // The lockPath isn't model but a folder.
                                 throw new DataStorageAdminLockModelIsFolderException(lockLevel, lockPath, "Target is not a valid model: " + lockPath);
