@@ -364,8 +364,8 @@ namespace DataStorageLocks
 
                 // updateRecord returning false means the record vanished between the read above
                 // and this write.
-                bool bDeleted = AdminLockDb.updateRecord(rec);
-                if (!bDeleted)
+                bool bUpdated = AdminLockDb.updateRecord(rec);
+                if (!bUpdated)
                 {
                     // Since we have already done the above "AdminLockDb.readRecord" it should be a
                     // case of impossible here.
@@ -415,8 +415,8 @@ namespace DataStorageLocks
                     if (iterater == 1)
                     {
                         // recover locking status
-                        bool bDeleted = AdminLockDb.updateRecord(workingRecord);
-                        if (!bDeleted)
+                        bool bUpdated = AdminLockDb.updateRecord(workingRecord);
+                        if (!bUpdated)
                         {
                             throw new DataStorageAdminWasNotLockedException("This should not happen since we have read the record.");
                         }
@@ -581,7 +581,7 @@ namespace DataStorageLocks
             uint millisecondsPerLoop = 2000;
 
             // True once the admin lock is compatible with every model lock on this model.
-            bool recordRemoved = false;
+            bool compatibleWithModelLocks = false;
 
             // DATA_CHANGE is only the starting value; isCompatibleWithModelLocks overwrites it on
             // every pass.
@@ -640,7 +640,7 @@ namespace DataStorageLocks
                     openModelLockDBs(modelPath, true, bAllowNonExistent);
                     // With bAllowNonExistent set, a missing model lock DB file is skipped rather
                     // than read, so it counts as holding no conflicting locks.
-                    recordRemoved = isCompatibleWithModelLocks(adminLockOption, out incompatibleLockKind);
+                    compatibleWithModelLocks = isCompatibleWithModelLocks(adminLockOption, out incompatibleLockKind);
                 }
                 finally
                 {
@@ -650,7 +650,7 @@ namespace DataStorageLocks
                     closeAdminLockDB();
                 }
 
-                if (recordRemoved == true)
+                if (compatibleWithModelLocks == true)
                 {
                     // No client is working on this model, it means that the server has been successfully locked.
                     break;
@@ -659,7 +659,7 @@ namespace DataStorageLocks
                 Thread.Sleep((int)millisecondsPerLoop);
             }
 
-            return recordRemoved;
+            return compatibleWithModelLocks;
         }
 
         /// <summary>

@@ -121,10 +121,10 @@ namespace DataStorageLocks {
             bool isAdminLockForReadOnly = IsAdminLockForReadOnly(adminLockOption);
             // The result is true when the write bit is clear, so a read-only admin lock accepts
             // every model lock without write, and any model lock of the ReadOptimizedVersion kind.
-            bool isModelLockForWrite = !IsModelLockForWrite(modelLockOption);
+            bool isModelLockNotForWrite = !IsModelLockForWrite(modelLockOption);
 
             if (isAdminLockForReadOnly) {
-                if (isModelLockForWrite) {
+                if (isModelLockNotForWrite) {
                     isCompatible = true;
                 }
 

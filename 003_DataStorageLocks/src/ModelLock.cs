@@ -572,11 +572,11 @@ namespace DataStorageLocks
 
     private void LockModel(uint lockOption)
     {
-      uint optinForCurrentUser;
+      uint optionForCurrentUser;
       bool isLockBusyWithOtherLocks, isUpgradingForCurrentUser;
       bool bNewLockIsForRead = LockUtilities.IsModelLockForRead(lockOption);
 
-      CheckLockCompatibility(lockOption, out optinForCurrentUser, out isLockBusyWithOtherLocks, out isUpgradingForCurrentUser);
+      CheckLockCompatibility(lockOption, out optionForCurrentUser, out isLockBusyWithOtherLocks, out isUpgradingForCurrentUser);
 
       if (isLockBusyWithOtherLocks)
       {
@@ -587,15 +587,15 @@ namespace DataStorageLocks
       // With no record, a new one is added. Asking again for the same option, or asking for a read
       // while holding a write, is refused as already locked. Any other change rewrites the
       // caller's record in place.
-      if ((0 == optinForCurrentUser))
+      if ((0 == optionForCurrentUser))
       {
         AddLock(lockOption);
       }
-      else if (lockOption == optinForCurrentUser)
+      else if (lockOption == optionForCurrentUser)
       {
         throw new DataStorageModelAlreadyLockedException(SessionToken.ModelPath, LockKind, string.Empty);
       }
-      else if (bNewLockIsForRead && LockUtilities.IsModelLockForWrite(optinForCurrentUser))
+      else if (bNewLockIsForRead && LockUtilities.IsModelLockForWrite(optionForCurrentUser))
       {
         throw new DataStorageModelAlreadyLockedException(SessionToken.ModelPath, LockKind, string.Empty);
       }

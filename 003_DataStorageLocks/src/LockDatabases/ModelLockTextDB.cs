@@ -14,7 +14,7 @@ namespace DataStorageLocks.LockDatabases
 {
     /// <summary>
     /// Holds one text file per model path and lock kind, one line per user as
-    /// user|option|timestamp|enabled. Each user may hold at most one record.
+    /// user|option|timestamp|upgrading. Each user may hold at most one record.
     /// </summary>
     public class ModelLockTextDB : IModelLockDB, IDisposable
     {
@@ -381,14 +381,14 @@ namespace DataStorageLocks.LockDatabases
                 }
 
                 UserName oUsername = new UserName(strFields[0]);
-                uint oLockLevel = LockUtilities.StringToLockOption(strFields[1]);
+                uint oLockOption = LockUtilities.StringToLockOption(strFields[1]);
                 // Parsed under the invariant culture, so users under any regional settings read the
                 // same time.
                 DateTime oTimeStamp = DateTime.Parse(strFields[2], CultureInfo.InvariantCulture);
                 // bool.Parse takes only True or False, ignoring case and surrounding white space.
-                bool bEnabled = bool.Parse(strFields[3]);
+                bool bIsUpgrading = bool.Parse(strFields[3]);
 
-                ModelLockRecord ret = new ModelLockRecord(oUsername, oLockLevel, oTimeStamp, bEnabled);
+                ModelLockRecord ret = new ModelLockRecord(oUsername, oLockOption, oTimeStamp, bIsUpgrading);
 
                 return ret;
             }
