@@ -151,7 +151,7 @@ namespace DataStorageLocks {
                 int fieldValue = (int)field.GetValue(type);
 
                 if (fieldValue != 0 &&
-                    ((long)lockOption & fieldValue) == fieldValue) {
+                    (lockOption & fieldValue) == fieldValue) {
                     // Matching names are joined with no separator, so each set flag appears in
                     // field order; with no flag set the result stays null rather than empty.
                     lockOptionStr += field.Name;

@@ -184,7 +184,7 @@ namespace DataStorageLocks.LockDatabases
                     }
 
                     lstRecs.Add(rec);
-                    oLockPaths.Add(rec, (byte)0);
+                    oLockPaths.Add(rec, 0);
 
                     strRecord = LockFileReader.ReadLine();
                 }
@@ -447,9 +447,7 @@ namespace DataStorageLocks.LockDatabases
                 // path.
                 AdminLockLevels enLockLevel = parseLockPathString(ref strLockPath);
 
-                AdminLockRecord ret = new AdminLockRecord(strLockPath, enLockLevel, enLockOption, oTimeStamp, enStatus);
-
-                return ret;
+                return new AdminLockRecord(strLockPath, enLockLevel, enLockOption, oTimeStamp, enStatus);
             }
             catch (DataStorageAdminLockDBException)
             {

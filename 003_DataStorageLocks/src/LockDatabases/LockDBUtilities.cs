@@ -36,13 +36,8 @@ namespace DataStorageLocks.LockDatabases {
         /// settings, not under any model folder; settings are read anew on each call.
         /// </summary>
         public static string getAdminLockDBPath() {
-            DataStorageServiceSettings DSServiceSettings =
-                new DataStorageServiceSettings();
-
-            string adminLockDBPath = Path.Combine(DSServiceSettings.DefaultStoragePath,
+            return Path.Combine(new DataStorageServiceSettings().DefaultStoragePath,
                 DataStorageLockDBUtils.getAdminLockDBName());
-
-            return adminLockDBPath;
         }
     }
 }

@@ -184,7 +184,7 @@ namespace DataStorageLocks.LockDatabases
                     }
 
                     lstRecs.Add(rec);
-                    oUsernames.Add(rec.UserName, (byte)0);
+                    oUsernames.Add(rec.UserName, 0);
 
                     strRecord = LockFileReader.ReadLine();
                 }
@@ -388,9 +388,7 @@ namespace DataStorageLocks.LockDatabases
                 // bool.Parse takes only True or False, ignoring case and surrounding white space.
                 bool bIsUpgrading = bool.Parse(strFields[3]);
 
-                ModelLockRecord ret = new ModelLockRecord(oUsername, oLockOption, oTimeStamp, bIsUpgrading);
-
-                return ret;
+                return new ModelLockRecord(oUsername, oLockOption, oTimeStamp, bIsUpgrading);
             }
             catch (DataStorageModelLockDBException)
             {
