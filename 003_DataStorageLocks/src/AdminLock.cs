@@ -364,8 +364,8 @@ namespace DataStorageLocks
 
                 // updateRecord returning false means the record vanished between the read above
                 // and this write.
-                bool bDeleted = AdminLockDb.updateRecord(rec);
-                if (!bDeleted)
+                bool bUpdated = AdminLockDb.updateRecord(rec);
+                if (!bUpdated)
                 {
                     // Since we have already done the above "AdminLockDb.readRecord" it should be a
                     // case of impossible here.
@@ -415,8 +415,8 @@ namespace DataStorageLocks
                     if (iterater == 1)
                     {
                         // recover locking status
-                        bool bDeleted = AdminLockDb.updateRecord(workingRecord);
-                        if (!bDeleted)
+                        bool bUpdated = AdminLockDb.updateRecord(workingRecord);
+                        if (!bUpdated)
                         {
                             throw new DataStorageAdminWasNotLockedException("This should not happen since we have read the record.");
                         }
@@ -581,7 +581,7 @@ namespace DataStorageLocks
             uint millisecondsPerLoop = 2000;
 
             // True once the admin lock is compatible with every model lock on this model.
-            bool recordRemoved = false;
+            bool compatibleWithModelLocks = false;
 
             // DATA_CHANGE is only the starting value; isCompatibleWithModelLocks overwrites it on
             // every pass.
@@ -640,7 +640,7 @@ namespace DataStorageLocks
                     openModelLockDBs(modelPath, true, bAllowNonExistent);
                     // With bAllowNonExistent set, a missing model lock DB file is skipped rather
                     // than read, so it counts as holding no conflicting locks.
-                    recordRemoved = isCompatibleWithModelLocks(adminLockOption, out incompatibleLockKind);
+                    compatibleWithModelLocks = isCompatibleWithModelLocks(adminLockOption, out incompatibleLockKind);
                 }
                 finally
                 {
@@ -650,7 +650,7 @@ namespace DataStorageLocks
                     closeAdminLockDB();
                 }
 
-                if (recordRemoved == true)
+                if (compatibleWithModelLocks == true)
                 {
                     // No client is working on this model, it means that the server has been successfully locked.
                     break;
@@ -659,7 +659,7 @@ namespace DataStorageLocks
                 Thread.Sleep((int)millisecondsPerLoop);
             }
 
-            return recordRemoved;
+            return compatibleWithModelLocks;
         }
 
         /// <summary>
@@ -748,10 +748,10 @@ namespace DataStorageLocks
         {
             // Split the path into each part using Path.AltDirectorySeparatorChar.
             // Then, each part must not contain invalid file name chars using Path.GetInvalidFileNameChars().
-            string[] p = lockPath.Split(new char[]{ Path.AltDirectorySeparatorChar});
-            foreach (string pp in p)
+            string[] pathParts = lockPath.Split(new char[]{ Path.AltDirectorySeparatorChar});
+            foreach (string pathPart in pathParts)
             {
-                if (pp.IndexOfAny(Path.GetInvalidFileNameChars()) > -1)
+                if (pathPart.IndexOfAny(Path.GetInvalidFileNameChars()) > -1)
                 {
                     // The lockPath contains invalid chars.
                     throw new DataStorageAdminLockInvalidPathException(lockLevel, lockPath, "");
@@ -771,12 +771,12 @@ namespace DataStorageLocks
                     {
                         // Get the storage path using Relative path using DataStorage function, if it
                         // doesn't exist, exception.
-                        string f = DataStorageUtils.getFolderStoragePathUsingFolderPath(lockPath);
+                        string folderStoragePath = DataStorageUtils.getFolderStoragePathUsingFolderPath(lockPath);
                         // Receives the owning model's path from isModelSubFolder, for the message.
-                        string o = String.Empty;
+                        string owningModelPath = String.Empty;
                         // With bAllowNonExistentObject set, a missing folder skips the model and
                         // model-subfolder checks entirely.
-                        if (!Directory.Exists(f))
+                        if (!Directory.Exists(folderStoragePath))
                         {
                             if (!bAllowNonExistentObject)
                             {
@@ -787,15 +787,15 @@ namespace DataStorageLocks
                         else
                         {
                             // Check whether this is a 'model' folder
-                            if (DataStorageUtils.isModelFolder(f))
+                            if (DataStorageUtils.isModelFolder(folderStoragePath))
                             {
                                 throw new DataStorageAdminLockFolderIsModelException(lockLevel, lockPath, "Target is a model: " + lockPath);
                             }
 
                             // Check whether this is a sub-folder of model folder.
-                            if (DataStorageUtils.isModelSubFolder(f, out o))
+                            if (DataStorageUtils.isModelSubFolder(folderStoragePath, out owningModelPath))
                             {
-                                throw new DataStorageAdminLockFolderIsModelSubFolderException(lockLevel, lockPath, "Target is a sub-folder of model: " + o);
+                                throw new DataStorageAdminLockFolderIsModelSubFolderException(lockLevel, lockPath, "Target is a sub-folder of model: " + owningModelPath);
                             }
                         }
                     }
@@ -805,10 +805,10 @@ namespace DataStorageLocks
                     {
                         // Get the storage path using Relative path using DataStorage function, if it
                         // doesn't exist, exception.
-                        string m = DataStorageUtils.getModelStoragePathUsingModelPath(lockPath);
+                        string modelStoragePath = DataStorageUtils.getModelStoragePathUsingModelPath(lockPath);
                         // A model is stored as a directory, so its existence is checked with
                         // Directory.Exists too.
-                        if (!Directory.Exists(m))
+                        if (!Directory.Exists(modelStoragePath))
                         {
                             if (!bAllowNonExistentObject)
                             {
@@ -819,7 +819,7 @@ namespace DataStorageLocks
                         else
                         {
                             // Check whether this is a model or not
-                            if (!DataStorageUtils.isModelFolder(m))
+                            if (!DataStorageUtils.isModelFolder(modelStoragePath))
                             {
                                 // The lockPath isn't model but a folder.
                                 throw new DataStorageAdminLockModelIsFolderException(lockLevel, lockPath, "Target is not a valid model: " + lockPath);

@@ -121,10 +121,10 @@ namespace DataStorageLocks {
             bool isAdminLockForReadOnly = IsAdminLockForReadOnly(adminLockOption);
             // The result is true when the write bit is clear, so a read-only admin lock accepts
             // every model lock without write, and any model lock of the ReadOptimizedVersion kind.
-            bool isModelLockForWrite = !IsModelLockForWrite(modelLockOption);
+            bool isModelLockNotForWrite = !IsModelLockForWrite(modelLockOption);
 
             if (isAdminLockForReadOnly) {
-                if (isModelLockForWrite) {
+                if (isModelLockNotForWrite) {
                     isCompatible = true;
                 }
 
@@ -151,7 +151,7 @@ namespace DataStorageLocks {
                 int fieldValue = (int)field.GetValue(type);
 
                 if (fieldValue != 0 &&
-                    ((long)lockOption & fieldValue) == fieldValue) {
+                    (lockOption & fieldValue) == fieldValue) {
                     // Matching names are joined with no separator, so each set flag appears in
                     // field order; with no flag set the result stays null rather than empty.
                     lockOptionStr += field.Name;

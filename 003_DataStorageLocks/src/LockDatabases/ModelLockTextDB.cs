@@ -14,7 +14,7 @@ namespace DataStorageLocks.LockDatabases
 {
     /// <summary>
     /// Holds one text file per model path and lock kind, one line per user as
-    /// user|option|timestamp|enabled. Each user may hold at most one record.
+    /// user|option|timestamp|upgrading. Each user may hold at most one record.
     /// </summary>
     public class ModelLockTextDB : IModelLockDB, IDisposable
     {
@@ -184,7 +184,7 @@ namespace DataStorageLocks.LockDatabases
                     }
 
                     lstRecs.Add(rec);
-                    oUsernames.Add(rec.UserName, (byte)0);
+                    oUsernames.Add(rec.UserName, 0);
 
                     strRecord = LockFileReader.ReadLine();
                 }
@@ -381,16 +381,14 @@ namespace DataStorageLocks.LockDatabases
                 }
 
                 UserName oUsername = new UserName(strFields[0]);
-                uint oLockLevel = LockUtilities.StringToLockOption(strFields[1]);
+                uint oLockOption = LockUtilities.StringToLockOption(strFields[1]);
                 // Parsed under the invariant culture, so users under any regional settings read the
                 // same time.
                 DateTime oTimeStamp = DateTime.Parse(strFields[2], CultureInfo.InvariantCulture);
                 // bool.Parse takes only True or False, ignoring case and surrounding white space.
-                bool bEnabled = bool.Parse(strFields[3]);
+                bool bIsUpgrading = bool.Parse(strFields[3]);
 
-                ModelLockRecord ret = new ModelLockRecord(oUsername, oLockLevel, oTimeStamp, bEnabled);
-
-                return ret;
+                return new ModelLockRecord(oUsername, oLockOption, oTimeStamp, bIsUpgrading);
             }
             catch (DataStorageModelLockDBException)
             {
