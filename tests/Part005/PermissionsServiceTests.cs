@@ -21,9 +21,9 @@ using static Security.Tests.TestStorage;
 namespace Security.Tests.Part005
 {
     /// <summary>
-    /// Jobs A1-A14 through PermissionsCentralService as its host runs it: a new service object per
-    /// call (WCF's per-call instances), the implementation resolved from the shipped Castle
-    /// configuration, faults typed by the exception interceptor.
+    /// The service's operations through PermissionsCentralService as its host runs it: a new service
+    /// object per call (WCF's per-call instances), the implementation resolved from the shipped
+    /// Castle configuration, faults typed by the exception interceptor.
     /// </summary>
     public class PermissionsServiceTests
     {
